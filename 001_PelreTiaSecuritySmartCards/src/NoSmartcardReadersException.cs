@@ -1,0 +1,18 @@
+using System;
+
+namespace PelreTia.Security.SmartCards
+{
+    [Serializable]
+    public sealed class NoSmartcardReadersException : Exception
+    {
+        /// <summary>
+        /// Fixed HResult that callers can match on to detect that no readers exist.
+        /// </summary>
+        const int NoSmartcardReadersExceptionHResult = unchecked((int)0xE8002004);
+
+        public NoSmartcardReadersException() : base("No smart card readers available.")
+        {
+            HResult = NoSmartcardReadersExceptionHResult;
+        }
+    }
+}

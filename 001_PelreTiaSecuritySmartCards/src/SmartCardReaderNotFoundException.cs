@@ -1,0 +1,34 @@
+using System;
+
+namespace PelreTia.Security.SmartCards
+{
+    [Serializable]
+    public sealed class SmartCardReaderNotFoundException : Exception
+    {
+        const int SmartcardReaderNotFoundExceptionHResult = unchecked((int)0xE8002005);
+
+        /// <summary>
+        /// This constructor sets the HResult twice, once through the chained constructor and once
+        /// here; both assignments use the same value.
+        /// </summary>
+        internal SmartCardReaderNotFoundException() : this("Smart card reader not found.")
+        {
+            HResult = SmartcardReaderNotFoundExceptionHResult;
+        }
+
+        /// <summary>
+        /// The reader name is only placed in the message text and is not kept as a property.
+        /// </summary>
+        internal SmartCardReaderNotFoundException(string readerName) : base(
+            String.Format("Smart card reader with name \"{0}\" has been not found.", readerName))
+        {
+            HResult = SmartcardReaderNotFoundExceptionHResult;
+        }
+
+        internal SmartCardReaderNotFoundException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+            HResult = SmartcardReaderNotFoundExceptionHResult;
+        }
+    }
+}

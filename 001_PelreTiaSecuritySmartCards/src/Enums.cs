@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics.CodeAnalysis;
 
 using PelreTia.Security.SmartCards;
@@ -60,8 +61,30 @@ namespace PelreTia.Security.SmartCards
         /// last one.
         /// </summary>
         FEATURE_EXECUTE_PACE = 0x20,
+
+        Display = FEATURE_WRITE_DISPLAY,
+        KeyPad = FEATURE_GET_KEY,
+        KeyPadEntry = FEATURE_GET_KEY_PRESSED,
     }
     // ReSharper restore InconsistentNaming
 
     public delegate void SmartcardReaderStateChangeHandler(object sender, SmartCardReaderStateChangedEventArgs args);
+
+    public delegate void SmartCardEjectedEventHandler(object sender, EventArgs args);
+
+    public enum ReaderState
+    {
+        None,
+        CardInserted,
+        CardEjected
+    }
+
+    /// <summary>
+    /// The bMode of the GET_KEY structure.
+    /// </summary>
+    public enum ReadKeyMode : byte
+    {
+        AsIs = 0,
+        GraphicalString = 1
+    }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using PelreTia.Security.SmartCards.Internals;
 
 namespace PelreTia.Security.SmartCards
@@ -180,10 +181,10 @@ namespace PelreTia.Security.SmartCards
                         byte[] certEncodedBytes = new byte[cStruct.cbCertEncoded];
                         Marshal.Copy(cStruct.pbCertEncoded, certEncodedBytes, 0, cStruct.cbCertEncoded);
 
-                        var cert = new X509SmartCardCertificate2(certEncodedBytes, Reader, ATR);
                         // Only the key-exchange key pair is examined, and its private key is
-                        // opened from the machine key store with the existing key.
-                        cert.PrivateKey = PrivateKey(userKeySpecification, providerName, containerName);
+                        // opened from the machine key store with the existing key and attached
+                        // with CopyWithPrivateKey, which the copy keeps.
+                        var cert = new X509SmartCardCertificate2(new X509Certificate2(certEncodedBytes).CopyWithPrivateKey(PrivateKey(userKeySpecification, providerName, containerName)), Reader, ATR);
                         certList.Add(cert);
 
                     }

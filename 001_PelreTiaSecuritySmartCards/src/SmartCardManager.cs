@@ -750,7 +750,7 @@ namespace PelreTia.Security.SmartCards
             int bufferSize = SCARD_AUTOALLOCATE; //Let the PC/SC interface decide dynamically how much memory do we need
 
             //Get pointer to attribute value as well as its length
-            apiResultCode = (WinApiResultCodes)WinscardUnsafeMethods.CardGetAttrib(connection.SafeHandle, (UInt32)attribute, ref ptrBuffer, ref bufferSize);
+            apiResultCode = (WinApiResultCodes)WinscardUnsafeMethods.CardGetAttrib(connection.SafeHandle, attribute, ref ptrBuffer, ref bufferSize);
 
             if (apiResultCode == WinApiResultCodes.SCARD_S_SUCCESS)
             {

@@ -4,6 +4,7 @@ namespace PelreTia.Security.SmartCards
     using System.Runtime.ConstrainedExecution;
     using System.Runtime.InteropServices;
     using Microsoft.Win32.SafeHandles;
+    using PelreTia.Security.SmartCards.Internals;
 
     /// <summary>
     /// Represents a single smartcard connection handle

@@ -4,6 +4,7 @@ namespace PelreTia.Security.SmartCards
     using System.Runtime.ConstrainedExecution;
     using System.Runtime.InteropServices;
     using Microsoft.Win32.SafeHandles;
+    using PelreTia.Security.SmartCards.Internals;
 
     /// <summary>
     /// A wrapper for native resource manager handle, representing a single connection with currently

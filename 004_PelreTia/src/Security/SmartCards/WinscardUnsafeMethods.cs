@@ -3,6 +3,7 @@ namespace PelreTia.Security.SmartCards
     using System;
     using System.Runtime.InteropServices;
     using PelreTia.Security;
+    using PelreTia.Security.SmartCards.Internals;
 
     /// <summary>
     /// Winscard.dll unmanaged functions
@@ -109,7 +110,7 @@ namespace PelreTia.Security.SmartCards
         /// <param name="readersCount">Number of readers</param>
         /// <returns></returns>
         [DllImport("Winscard.dll", EntryPoint = "SCardGetStatusChange", SetLastError = true, CharSet = CharSet.Unicode)]
-        internal static extern int GetReaderStatusChange(SafeSmartcardContextHandle context, uint timeout, [In] [Out]ReaderState[] readerStates, int readersCount);
+        internal static extern int GetReaderStatusChange(SafeSmartcardContextHandle context, uint timeout, [In] [Out]Internals.ReaderState[] readerStates, int readersCount);
 
         /// <summary>
         /// Retrives a smartcard attribute value
@@ -173,5 +174,33 @@ namespace PelreTia.Security.SmartCards
             int interfaceCount,
             string cards,
             ref int size);
+        /// <summary>
+        /// Sends a control code to a reader (SCardControl)
+        /// </summary>
+        /// <param name="smartcardConnection">A valid smartcard connection</param>
+        /// <param name="controlCode">A control code</param>
+        /// <param name="inBuffer">Data sent to the reader</param>
+        /// <param name="inBufferSize">Size of sent data</param>
+        /// <param name="outBuffer">A buffer for the reader's answer</param>
+        /// <param name="outBufferSize">Size of the answer buffer</param>
+        /// <param name="bytesReturned">Number of bytes the reader wrote</param>
+        /// <returns></returns>
+        [DllImport("Winscard.dll", EntryPoint = "SCardControl", SetLastError = true, CharSet = CharSet.Unicode)]
+        internal static extern int Control(
+            SafeSmartcardConnectionHandle smartcardConnection,
+            uint controlCode,
+            WinApiSafeHandle inBuffer,
+            uint inBufferSize,
+            WinApiSafeHandle outBuffer,
+            uint outBufferSize,
+            ref int bytesReturned);
+
+        /// <summary>
+        /// The Windows SCARD_CTL_CODE macro: CTL_CODE(FILE_DEVICE_SMARTCARD, code, METHOD_BUFFERED, FILE_ANY_ACCESS)
+        /// </summary>
+        internal static uint SCARD_CTL_CODE(uint code)
+        {
+            return (0x31u << 16) | (code << 2);
+        }
     }
 }

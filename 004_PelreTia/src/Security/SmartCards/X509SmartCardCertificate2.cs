@@ -6,7 +6,7 @@ namespace PelreTia.Security.SmartCards
     /// <summary>
     /// Smartcard certificate instance, enhanced with reader's name and smartcard atr values
     /// </summary>
-    internal class X509SmartCardCertificate2 : X509Certificate2
+    public class X509SmartCardCertificate2 : X509Certificate2
     {
         /// <summary>
         /// Smartcard reader name
@@ -21,10 +21,10 @@ namespace PelreTia.Security.SmartCards
         /// <summary>
         /// Constructs a new X509SmartCardCertificate2 instance
         /// </summary>
-        /// <param name="rawData">Certificate data</param>
+        /// <param name="certificate">The certificate, with its private key attached</param>
         /// <param name="readerName">The reader name, in which the smartcard identified by <paramref name="cardAtr"/> is present</param>
         /// <param name="cardAtr">The inserted smartcards's ATR string</param>
-        internal X509SmartCardCertificate2(byte[] rawData, string readerName, string cardAtr) : base(rawData)
+        internal X509SmartCardCertificate2(X509Certificate2 certificate, string readerName, string cardAtr) : base(certificate)
         {
             // An empty reader name is rejected just like null.
             if (string.IsNullOrEmpty(readerName))

@@ -1,0 +1,25 @@
+// Part of the smart card stand-in's setup: puts the private key of each card container into Mono's
+// key container store, under the name and provider that SmartCard.PrivateKey opens.
+// Usage: ImportKeys.exe <csp name> <password> (<container name> <pfx file>)...
+using System;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+static class ImportKeys
+{
+    static void Main(string[] args)
+    {
+        for (int i = 2; i + 1 < args.Length; i += 2)
+        {
+            var certificate = new X509Certificate2(args[i + 1], args[1], X509KeyStorageFlags.Exportable);
+            var key = (RSA)certificate.PrivateKey;
+            var cspParameters = new CspParameters(1, args[0], args[i]) { Flags = CspProviderFlags.UseMachineKeyStore, KeyNumber = 1 };
+            using (var provider = new RSACryptoServiceProvider(key.KeySize, cspParameters))
+            {
+                provider.ImportParameters(key.ExportParameters(true));
+                provider.PersistKeyInCsp = true;
+            }
+            Console.WriteLine("key container " + args[i]);
+        }
+    }
+}

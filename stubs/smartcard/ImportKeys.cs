@@ -14,6 +14,11 @@ static class ImportKeys
             var certificate = new X509Certificate2(args[i + 1], args[1], X509KeyStorageFlags.Exportable);
             var key = (RSA)certificate.PrivateKey;
             var cspParameters = new CspParameters(1, args[0], args[i]) { Flags = CspProviderFlags.UseMachineKeyStore, KeyNumber = 1 };
+            // Mono keeps a container's old key when it already exists: remove it first.
+            using (var old = new RSACryptoServiceProvider(cspParameters))
+            {
+                old.PersistKeyInCsp = false;
+            }
             using (var provider = new RSACryptoServiceProvider(key.KeySize, cspParameters))
             {
                 provider.ImportParameters(key.ExportParameters(true));

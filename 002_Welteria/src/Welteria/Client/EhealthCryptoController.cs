@@ -668,22 +668,22 @@ namespace Welteria.Client
             }
             if (personData.HasFlag(global::Welteria.Client.PatientData.JruzIdentifier))
             {
-                patientDataRequest.RequestedDataTypes |= Services.Contracts.PatientDataType.JruzNumber;
+                patientDataRequest.RequestedDataTypes |= Services.Contracts.PatientDataType.JruzIdentifier;
             }
             if (personData.HasFlag(global::Welteria.Client.PatientData.PersonComputerNumber))
             {
-                patientDataRequest.RequestedDataTypes |= Services.Contracts.PatientDataType.ComputerNumber;
+                patientDataRequest.RequestedDataTypes |= Services.Contracts.PatientDataType.PersonComputerNumber;
             }
             if (personData.HasFlag(global::Welteria.Client.PatientData.PersonMeaninglessIdentifier))
             {
-                patientDataRequest.RequestedDataTypes |= Services.Contracts.PatientDataType.MeaninglessIdentifier;
+                patientDataRequest.RequestedDataTypes |= Services.Contracts.PatientDataType.PersonMeaninglessIdentifier;
             }
 
             if (confirmationLevel != PresenceConfirmationLevel.None)
             {
                 // Any level other than None adds the confirmation flag to the requested data, in
                 // addition to the data flags mapped above.
-                patientDataRequest.RequestedDataTypes |= Services.Contracts.PatientDataType.ConfirmationRequested;
+                patientDataRequest.RequestedDataTypes |= Services.Contracts.PatientDataType.PresenceConfirmation;
 
                 switch (confirmationLevel)
                 {
@@ -694,7 +694,7 @@ namespace Welteria.Client
                         }
                     case PresenceConfirmationLevel.ChallengeResponse:
                         {
-                            confirmationLevelEnum = Services.Contracts.ConfirmationLevelEnum.ChallengeResponse;
+                            confirmationLevelEnum = Services.Contracts.ConfirmationLevelEnum.TextChallengeResponse;
 
                             // start a dialog to ask for a challange response
                             PromptForResponse response = new PromptForResponse(_UserResponseTimeout);
@@ -708,7 +708,7 @@ namespace Welteria.Client
                         }
                     case PresenceConfirmationLevel.PinRequired:
                         {
-                            confirmationLevelEnum = Services.Contracts.ConfirmationLevelEnum.PinCodeRequired;
+                            confirmationLevelEnum = Services.Contracts.ConfirmationLevelEnum.PinRequired;
                             break;
                         }
                 }
@@ -1214,7 +1214,7 @@ namespace Welteria.Client
                         break;
                     }
 
-                case ReaderState.CardRemoved:
+                case ReaderState.CardEjected:
                     {
                         // Removing the reader's entry makes IsTokenRelationshipToSmartCardValid
                         // return false for every token issued through this reader, until a new
@@ -1532,7 +1532,7 @@ namespace Welteria.Client
                 var tcTokenAddress = client.InitializeConfirmation(confirmationLevel);
 
                 string response = null;
-                if (confirmationLevel == ConfirmationLevelEnum.ChallengeResponse)
+                if (confirmationLevel == ConfirmationLevelEnum.TextChallengeResponse)
                 {
                     // start a dialog to ask for a challange response
                     PromptForResponse dlg = new PromptForResponse(_UserResponseTimeout);

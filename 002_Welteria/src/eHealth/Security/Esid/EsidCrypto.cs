@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 using PelreTia.Security.SmartCards;
-using eHealth.Security.Smartcard;
 using Welteria.Client.Pkcs7;
 
 using Org.BouncyCastle.Asn1.Tsp;

@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("PelreTia.Ehealth.CryptoController")]
+[assembly: InternalsVisibleTo("TestProject1")]

@@ -1,0 +1,69 @@
+using System;
+using System.IdentityModel.Tokens;
+using System.Security.Cryptography.X509Certificates;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.ServiceModel.Security;
+using System.ServiceModel.Security.Tokens;
+using Welteria.Client;
+
+namespace Welteria.IdentityModel
+{
+    /// <summary>
+    /// Asks the Welteria security token service for a SAML token, with a WS-Trust request
+    /// authenticated by the user's certificate.
+    /// </summary>
+    internal sealed class SecurityTokenServiceClient
+    {
+        private static readonly TimeSpan RequestTimeout = TimeSpan.FromMinutes(1);
+
+        private readonly Uri _StsServiceBaseUri;
+
+        internal SecurityTokenServiceClient(string stsServiceBaseUri)
+        {
+            _StsServiceBaseUri = new Uri(stsServiceBaseUri);
+        }
+
+        /// <summary>
+        /// Gets a token for the target service; the token is bound to the certificate it was
+        /// requested with and to the SAML assertion of the reply.
+        /// </summary>
+        internal SecurityToken GetSecurityTokenFromStsByUserCertificate(X509Certificate2 userCertificate, Uri targetServiceUri)
+        {
+            var issuerBinding = new WS2007HttpBinding(SecurityMode.TransportWithMessageCredential);
+            issuerBinding.Security.Message.ClientCredentialType = MessageCredentialType.Certificate;
+            issuerBinding.Security.Message.EstablishSecurityContext = false;
+
+            var credentials = new ClientCredentials();
+            credentials.ClientCertificate.Certificate = userCertificate;
+
+            var provider = new IssuedSecurityTokenProvider
+            {
+                IssuerAddress = new EndpointAddress(_StsServiceBaseUri),
+                IssuerBinding = issuerBinding,
+                TargetAddress = new EndpointAddress(targetServiceUri),
+                MessageSecurityVersion = MessageSecurityVersion.WSSecurity11WSTrust13WSSecureConversation13WSSecurityPolicy12BasicSecurityProfile10,
+                SecurityTokenSerializer = new WSSecurityTokenSerializer(SecurityVersion.WSSecurity11, TrustVersion.WSTrust13, SecureConversationVersion.WSSecureConversation13, true, null, null, null),
+            };
+            provider.IssuerChannelBehaviors.Add(credentials);
+            provider.IssuerChannelBehaviors.Add(new SamlMessageInspectorBehavior());
+            try
+            {
+                provider.Open();
+                return provider.GetWelteriaAuthenticationToken(RequestTimeout);
+            }
+            catch (EndpointNotFoundException ex)
+            {
+                throw new UnableContactIdentityProviderException(String.Format("Unable to contact the security token service \"{0}\". {1}", _StsServiceBaseUri, ex.Message), ex);
+            }
+            catch (TimeoutException ex)
+            {
+                throw new UnableContactIdentityProviderException(String.Format("Unable to contact the security token service \"{0}\". {1}", _StsServiceBaseUri, ex.Message), ex);
+            }
+            finally
+            {
+                provider.Close();
+            }
+        }
+    }
+}

@@ -178,9 +178,9 @@ namespace Welteria.Client
             {
                 // Returns null when the configuration has no file or no appSettings section, so
                 // callers that use Settings must handle null.
-                if (Configuration != null && Configuration.HasFile && Configuration.AppSettings.CurrentConfiguration.AppSettings != null)
+                if (Configuration != null && Configuration.HasFile && Configuration.AppSettings != null)
                 {
-                    return Configuration.AppSettings.CurrentConfiguration.AppSettings.Settings;
+                    return Configuration.AppSettings.Settings;
                 }
                 return null;
             }

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Xml;
+using Microsoft.VisualStudio.TestTools.UnitTesting;
+using Welteria.Client;
+
+namespace TestProject1
+{
+    /// <summary>
+    /// Welteria.Client's crypto controller with its own configuration, on the smart card stand-in.
+    /// </summary>
+    [TestClass]
+    public class WelteriaClientTests
+    {
+        static string Container(string name)
+        {
+            return Path.Combine(SmartCardsTests.ReaderFolder(SmartCardsTests.PinPadReader), "card", "containers", name + ".der");
+        }
+
+        /// <summary>
+        /// The NZIS certificates file that the configuration names, listing the card's encryption
+        /// certificate, so that what is encrypted for NZIS or the ESID the card can decrypt.
+        /// </summary>
+        [ClassInitialize]
+        public static void WriteNzisCertificates(TestContext context)
+        {
+            string certificate = Convert.ToBase64String(File.ReadAllBytes(Container("encryption")));
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NzisServicesCertificates.xml"),
+                "<NzisServicesCertificates><Certificate purpose=\"NzisBaseServices\">" + certificate + "</Certificate>"
+                + "<Certificate purpose=\"EsidEncryption\">" + certificate + "</Certificate></NzisServicesCertificates>");
+        }
+
+        [TestMethod]
+        public void SignsByHealthProfessional()
+        {
+            var data = Encoding.UTF8.GetBytes("signed by the health professional");
+            var signed = new SignedCms();
+            signed.Decode(new EhealthCryptoController().SignByHealthProfessional(data));
+            signed.CheckSignature(true);
+            CollectionAssert.AreEqual(data, signed.ContentInfo.Content);
+            Assert.AreEqual(new X509Certificate2(Container("signing")).Thumbprint, signed.SignerInfos[0].Certificate.Thumbprint);
+        }
+
+        [TestMethod]
+        public void EncryptsForNzisAndDecryptsForHealthProfessional()
+        {
+            var controller = new EhealthCryptoController();
+            var data = Encoding.UTF8.GetBytes("for NZIS");
+            var encrypted = controller.EncryptForNzis(data);
+            CollectionAssert.AreNotEqual(data, encrypted);
+            CollectionAssert.AreEqual(data, controller.DecryptDataForHealthProfessional(encrypted));
+        }
+
+        [TestMethod]
+        public void GetsHealthProfessionalIdentifier()
+        {
+            Assert.AreEqual("HPRO-000000001", new EhealthCryptoController().GetHealthProfessionalIdentifier());
+        }
+    }
+}

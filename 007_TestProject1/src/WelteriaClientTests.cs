@@ -7,6 +7,9 @@ using System.Text;
 using System.Xml;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using Welteria.Client;
+using Welteria.Common;
+using eHealth.Security.Esid;
+using System.IdentityModel.Tokens;
 
 namespace TestProject1
 {
@@ -59,6 +62,35 @@ namespace TestProject1
         public void GetsHealthProfessionalIdentifier()
         {
             Assert.AreEqual("HPRO-000000001", new EhealthCryptoController().GetHealthProfessionalIdentifier());
+        }
+    
+        /// <summary>
+        /// A token as the STS client builds it from the issued SAML token.
+        /// </summary>
+        static WelteriaAuthenticationToken Token()
+        {
+            var document = new XmlDocument();
+            document.LoadXml("<Assertion xmlns=\"urn:oasis:names:tc:SAML:2.0:assertion\" ID=\"assertion-1\"/>");
+            var issued = new GenericXmlSecurityToken(document.DocumentElement, null, DateTime.UtcNow, DateTime.UtcNow.AddHours(1), null, null, null);
+            return new WelteriaAuthenticationToken(issued, new AuthenticationCertificateInfo("thumbprint", SmartCardsTests.PinPadReader, SmartCardsTests.CardAtr), "assertion-1", null);
+        }
+
+        const string EhtalkMessage = "<eHtalkMessage xmlns=\"http://eHealth.gov.sk/eHtalkMessage\"><Body><Data><EHR_EXTRACT xmlns=\"CEN/13606/RM\">"
+            + "<all_compositions><rc_id><root>1.3.158.00165387.100.10.90</root><extension>composition-1</extension></rc_id><synthesised>false</synthesised></all_compositions>"
+            + "</EHR_EXTRACT></Data></Body></eHtalkMessage>";
+
+        [TestMethod]
+        public void CreatesEsidAndExtractsPatientIdentifier()
+        {
+            var controller = new EhealthCryptoController();
+            string esid = controller.CreateEsid("1234567890", Token(), EhtalkMessage);
+            string identifier;
+            CompositionHashCollection hashes;
+            EsidSignatureStatus status;
+            controller.ExtractPatientIdentifierFromEsid(esid, out identifier, out hashes, out status);
+            Assert.AreEqual("1234567890", identifier);
+            Assert.AreEqual(1, hashes.Count);
+            Assert.AreEqual(EsidSignatureStatus.OK, status);
         }
     }
 }

@@ -92,5 +92,50 @@ namespace TestProject1
             Assert.AreEqual(1, hashes.Count);
             Assert.AreEqual(EsidSignatureStatus.OK, status);
         }
+    
+        [TestMethod]
+        public void SignsXmlDocumentByHealthProfessional()
+        {
+            var controller = new EhealthCryptoController();
+            var signer = new X509Certificate2(Container("signing"));
+            foreach (string signedXml in new[] { controller.SignXmlDocumentByHealthProfessional("<document><item>1</item></document>"),
+#pragma warning disable 618
+                controller.SignXmlDocumentByHealthProfessional("<document><item>1</item></document>", FindCardCertificate("signing")) })
+#pragma warning restore 618
+            {
+                var document = new XmlDocument { PreserveWhitespace = true };
+                document.LoadXml(signedXml);
+                var signature = new SignedXml(document);
+                signature.LoadXml((XmlElement)document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
+                Assert.IsTrue(signature.CheckSignature(signer, true));
+            }
+        }
+
+        static X509Certificate2 FindCardCertificate(string container)
+        {
+            string thumbprint = new X509Certificate2(Container(container)).Thumbprint;
+            using (var card = PelreTia.Security.SmartCards.SmartCardManager.GetManager().GetCard(SmartCardsTests.PinPadReader))
+                return Array.Find(card.GetAvailableCertificates(), certificate => certificate.Thumbprint == thumbprint);
+        }
+
+        [TestMethod]
+        public void FailsWithoutCardAndForForeignRecipient()
+        {
+            var controller = new EhealthCryptoController();
+            var encrypted = controller.EncryptForNzis(new byte[] { 1 });
+            var foreign = new System.Security.Cryptography.Pkcs.EnvelopedCms(new ContentInfo(new byte[] { 1 }));
+            foreign.Encrypt(new CmsRecipient(new X509Certificate2(Container("signing"))));
+            Assert.ThrowsException<System.Security.Cryptography.CryptographicException>(() => controller.DecryptDataForHealthProfessional(foreign.Encode()));
+            SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, false);
+            try
+            {
+                Assert.ThrowsException<PelreTia.Security.SmartCards.SmartCardNotPresentException>(() => controller.DecryptDataForHealthProfessional(encrypted));
+                Assert.ThrowsException<PelreTia.Security.SmartCards.SmartCardNotPresentException>(() => controller.SignByHealthProfessional(new byte[] { 1 }));
+            }
+            finally
+            {
+                SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, true);
+            }
+        }
     }
 }

@@ -83,9 +83,9 @@ namespace TestProject1
                     Assert.AreEqual(PinPadReader, certificate.ReaderName);
                     Assert.AreEqual(CardAtr, certificate.CardAtr);
                     StringAssert.Contains(certificate.Subject, "OU=Zdravotnicky pracovnik, O=NCZI, C=SK");
-                    Assert.IsTrue(certificate.HasPrivateKey, "no private key on " + certificate.Subject);
-                    var signature = certificate.GetRSAPrivateKey().SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                    Assert.IsTrue(certificate.GetRSAPublicKey().VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+                    var signed = new System.Security.Cryptography.Pkcs.SignedCms(new System.Security.Cryptography.Pkcs.ContentInfo(data));
+                    signed.ComputeSignature(new System.Security.Cryptography.Pkcs.CmsSigner(certificate));
+                    signed.CheckSignature(true);
                 }
             }
         }

@@ -39,6 +39,23 @@ namespace Welteria.Client
         }
 
 
+        /// <summary>
+        /// Gets a patient's certificate, the one of the given purpose that is not a health
+        /// professional's.
+        /// </summary>
+        /// <returns>The certificate or <c>null</c> if certificate couldn't be obtained.</returns>
+        /// <exception cref="TooManyCertificatesFoundException">More than one certificates matches to given criteria.</exception>
+        public static X509Certificate2 GetPatientCertificate(CertificatePurpose purpose, CertificateStoreType storeType)
+        {
+            X509Certificate2Collection certificates = FindSuitableCertificate(Constants.Certificates.PatientCertificateSubjectPattern, purpose, storeType);
+            if (certificates.Count > 1)
+            {
+                throw new TooManyCertificatesFoundException("More than one certificates matches to given criteria.");
+            }
+
+            return certificates.Count == 1 ? certificates[0] : null;
+        }
+
 
         /// <summary>
         /// Finds most suitable certificate using given criteria.

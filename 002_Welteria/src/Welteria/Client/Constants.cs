@@ -26,6 +26,10 @@ namespace Welteria.Client
             /// RDNs must end the subject in this order, with these separators.
             /// </summary>
             internal const string HealthProCertificateSubjectPattern = "^.*OU=[a-z,A-Z,0-9,-,_, \"]+,\\sOU=Zdravotnicky\\spracovnik,\\sO=NCZI,\\sC=SK$";
+            /// <summary>
+            /// A patient's certificate is any certificate that is not a health professional's.
+            /// </summary>
+            internal const string PatientCertificateSubjectPattern = "^(?!.*,\\sOU=Zdravotnicky\\spracovnik,\\sO=NCZI,\\sC=SK$)";
             internal const string HealthProIdentifierSubjectKey = "SERIALNUMBER";
             internal const string SubjectAlternativeNameOid = "2.5.29.17";
         }

@@ -30,22 +30,7 @@ namespace Welteria.IdentityModel
         /// </summary>
         internal SecurityToken GetSecurityTokenFromStsByUserCertificate(X509Certificate2 userCertificate, Uri targetServiceUri)
         {
-            var issuerBinding = new WS2007HttpBinding(SecurityMode.TransportWithMessageCredential);
-            issuerBinding.Security.Message.ClientCredentialType = MessageCredentialType.Certificate;
-            issuerBinding.Security.Message.EstablishSecurityContext = false;
-
-            var credentials = new ClientCredentials();
-            credentials.ClientCertificate.Certificate = userCertificate;
-
-            var provider = new IssuedSecurityTokenProvider
-            {
-                IssuerAddress = new EndpointAddress(_StsServiceBaseUri),
-                IssuerBinding = issuerBinding,
-                TargetAddress = new EndpointAddress(targetServiceUri),
-                MessageSecurityVersion = MessageSecurityVersion.WSSecurity11WSTrust13WSSecureConversation13WSSecurityPolicy12BasicSecurityProfile10,
-                SecurityTokenSerializer = new WSSecurityTokenSerializer(SecurityVersion.WSSecurity11, TrustVersion.WSTrust13, SecureConversationVersion.WSSecureConversation13, true, null, null, null),
-            };
-            provider.IssuerChannelBehaviors.Add(credentials);
+            var provider = CreateIssuedSecurityTokenProvider(_StsServiceBaseUri, userCertificate, targetServiceUri);
             provider.IssuerChannelBehaviors.Add(new SamlMessageInspectorBehavior());
             try
             {
@@ -64,6 +49,31 @@ namespace Welteria.IdentityModel
             {
                 provider.Close();
             }
+        }
+
+        /// <summary>
+        /// A WS-Trust (February 2005, the namespace that SamlMessageInspector reads) token provider
+        /// for the target service that authenticates to the STS with the user's certificate.
+        /// </summary>
+        internal static IssuedSecurityTokenProvider CreateIssuedSecurityTokenProvider(Uri stsServiceBaseUri, X509Certificate2 userCertificate, Uri targetServiceUri)
+        {
+            var issuerBinding = new WS2007HttpBinding(SecurityMode.TransportWithMessageCredential);
+            issuerBinding.Security.Message.ClientCredentialType = MessageCredentialType.Certificate;
+            issuerBinding.Security.Message.EstablishSecurityContext = false;
+
+            var credentials = new ClientCredentials();
+            credentials.ClientCertificate.Certificate = userCertificate;
+
+            var provider = new IssuedSecurityTokenProvider
+            {
+                IssuerAddress = new EndpointAddress(stsServiceBaseUri),
+                IssuerBinding = issuerBinding,
+                TargetAddress = new EndpointAddress(targetServiceUri),
+                MessageSecurityVersion = MessageSecurityVersion.WSSecurity11WSTrustFebruary2005WSSecureConversationFebruary2005WSSecurityPolicy11BasicSecurityProfile10,
+                SecurityTokenSerializer = new WSSecurityTokenSerializer(SecurityVersion.WSSecurity11, TrustVersion.WSTrustFeb2005, SecureConversationVersion.WSSecureConversationFeb2005, true, null, null, null),
+            };
+            provider.IssuerChannelBehaviors.Add(credentials);
+            return provider;
         }
     }
 }

@@ -12,9 +12,9 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.ServiceModel.Channels;
-using PelreTia.Ehealth.Services;
-using PelreTia.Ehealth.Services.PatientPresenceConfirmation;
-using PelreTia.Ehealth.Services.CertificatesDistribution;
+using Welteria.Client;
+using Welteria.Services.Contracts;
+using Welteria.Client.DistributionService;
 using PelreTia.Ehealth.CryptoController.Resources;
 using PelreTia.Ehealth.CryptoController.IdentityModel;
 using System.IdentityModel.Tokens;
@@ -23,13 +23,11 @@ using System.Reflection;
 using System.Xml.Linq;
 using System.Linq;
 using System.Collections.Generic;
-using PelreTia.Ehealth.CryptoController.Tokens;
 using PelreTia.Security.SmartCards;
 using System.Net.Security;
 using System.Net;
 using System.ServiceModel.Security;
 using System.ServiceModel.Security.Tokens;
-using PelreTia.Ehealth.CryptoController.IdentityModel.Tokens;
 
 
 namespace PelreTia.Ehealth.CryptoController
@@ -55,7 +53,7 @@ namespace PelreTia.Ehealth.CryptoController
 
         private SmartCardManager SCManager { get; set; }
 
-        private CertificatesDistributionServiceClient CertificatesDistributionService {get;set;}
+        private DistributionServiceClient CertificatesDistributionService {get;set;}
         
         private Configuration _Configuration;
 
@@ -67,7 +65,7 @@ namespace PelreTia.Ehealth.CryptoController
             get
             {
                 if(_Configuration != null && _Configuration.HasFile)
-                    return _Configuration.AppSettings.CurrentConfiguration.AppSettings.Settings;
+                    return _Configuration.AppSettings.Settings;
                 
                 return null;
             }
@@ -122,7 +120,7 @@ namespace PelreTia.Ehealth.CryptoController
                 if (Settings.AllKeys.Contains("nzisServicesCertificatesFile"))
                 {
                     var val = Settings["nzisServicesCertificatesFile"].Value;
-                    CertificatesDistributionService = new CertificatesDistributionServiceClient(val);                    
+                    CertificatesDistributionService = new DistributionServiceClient(val);                    
                 }
 
 
@@ -216,7 +214,7 @@ namespace PelreTia.Ehealth.CryptoController
             try
             {
                 //retrieve certificate with a content commitment/signing role and Health Professional card type
-                X509Certificate2 healthproCert = CertificatesHelper.GetHealtProfessionalCertificate(CertificatePurpose.Signing, _CertificateStoreType);
+                X509Certificate2 healthproCert = CertificatesHelper.GetHealthProfessionalCertificate(CertificatePurpose.Signing, _CertificateStoreType);
 
                 if (healthproCert == null)
                 {
@@ -266,7 +264,7 @@ namespace PelreTia.Ehealth.CryptoController
             try
             {
                 //retrieve certificate with a content commitment/signing role and Health Professional card type
-                X509Certificate2 healthproCert = CertificatesHelper.GetHealtProfessionalCertificate(CertificatePurpose.Signing, _CertificateStoreType);
+                X509Certificate2 healthproCert = CertificatesHelper.GetHealthProfessionalCertificate(CertificatePurpose.Signing, _CertificateStoreType);
 
                 if (healthproCert == null)
                 {
@@ -307,7 +305,7 @@ namespace PelreTia.Ehealth.CryptoController
             try
             {
                 //retrieve certificate with a client authentication role and Health Professional card type                
-                X509Certificate2 healthproCert = CertificatesHelper.GetHealtProfessionalCertificate(CertificatePurpose.Authentication, _CertificateStoreType);
+                X509Certificate2 healthproCert = CertificatesHelper.GetHealthProfessionalCertificate(CertificatePurpose.Authentication, _CertificateStoreType);
                 
                 if (healthproCert != null)
                 {
@@ -326,12 +324,12 @@ namespace PelreTia.Ehealth.CryptoController
                     {
                         case CertificateStoreType.SmartCard:
 
-                            // With no card present, the caller gets SmartCardNotPresentExecption
+                            // With no card present, the caller gets SmartCardNotPresentException
                             // rather than a certificate error, so it can ask for a card instead of
                             // a different one.
                             if (SCManager.IsSmartcardPresent == false)
                             {
-                                exceptionThrown = new SmartCardNotPresentExecption();
+                                exceptionThrown = new SmartCardNotPresentException();
                             }
                             else
                             {
@@ -490,7 +488,7 @@ namespace PelreTia.Ehealth.CryptoController
                 // Initialize recipients collection, the SEAP certificates are added to cms recipients collection
                 CmsRecipientCollection seapCollection = new CmsRecipientCollection();
                 
-                var seapCerts = CertificatesDistributionService.GetCertificatesForSeidEncryption();
+                var seapCerts = CertificatesDistributionService.GetCertificatesForEsidEncryption();
 
                 // Checked first so a missing SEAP certificate is reported as
                 // CertificateNotFoundException, not as an Encrypt failure.
@@ -513,7 +511,7 @@ namespace PelreTia.Ehealth.CryptoController
 
                 // The signing certificate is looked up only after encryption, so a missing card is
                 // detected after the envelope is already built; the envelope is then discarded.
-                var signingCert = CertificatesHelper.GetHealtProfessionalCertificate(CertificatePurpose.Signing, _CertificateStoreType);
+                var signingCert = CertificatesHelper.GetHealthProfessionalCertificate(CertificatePurpose.Signing, _CertificateStoreType);
                 if (signingCert == null)
                 {
                     string cnfExMessage = "Could not find a health professional signing certificate.";
@@ -587,7 +585,7 @@ namespace PelreTia.Ehealth.CryptoController
                 byte[] signedBytes = Convert.FromBase64String(base64EncodedSeid);
 
                 //retrieve the health professional encryption certificate
-                var params_certs = CertificatesHelper.GetHealtProfessionalCertificate(CertificatePurpose.Encryption, _CertificateStoreType);
+                var params_certs = CertificatesHelper.GetHealthProfessionalCertificate(CertificatePurpose.Encryption, _CertificateStoreType);
 
                 if (params_certs == null)
                 {
@@ -789,7 +787,7 @@ namespace PelreTia.Ehealth.CryptoController
         {
             switch (args.State)
             {
-                case SmartcardState.Ejected:
+                case ReaderState.CardEjected:
 
                     // Removing the reader entry on eject invalidates every token issued with that
                     // card.
@@ -798,7 +796,7 @@ namespace PelreTia.Ehealth.CryptoController
 
                     break;
 
-                case SmartcardState.Inserted:
+                case ReaderState.CardInserted:
 
                     // Insertion always starts an empty list, so tokens issued during an earlier
                     // insertion stay invalid even when the same card returns.

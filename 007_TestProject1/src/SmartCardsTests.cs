@@ -196,7 +196,8 @@ namespace TestProject1
             }
             finally
             {
-                Directory.Delete(card, true);
+                MoveCard(EmptyReader, false);
+                Directory.Delete(card + ".out", true);
             }
         }
     }

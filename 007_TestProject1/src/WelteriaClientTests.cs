@@ -1,5 +1,8 @@
 using System;
+using System.Configuration;
+using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -136,6 +139,153 @@ namespace TestProject1
             {
                 SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, true);
             }
+            string away = SmartCardsTests.ReadersRoot + ".away";
+            Directory.Move(SmartCardsTests.ReadersRoot, away);
+            try
+            {
+                var manager = PelreTia.Security.SmartCards.SmartCardManager.GetManager();
+                for (int i = 0; i < 100 && manager.IsSmartcardReaderPresent; i++)
+                    System.Threading.Thread.Sleep(100);
+                Assert.ThrowsException<PelreTia.Security.SmartCards.NoSmartcardReadersException>(() => controller.SignByHealthProfessional(new byte[] { 1 }));
+            }
+            finally
+            {
+                Directory.Move(away, SmartCardsTests.ReadersRoot);
+                var manager = PelreTia.Security.SmartCards.SmartCardManager.GetManager();
+                for (int i = 0; i < 100 && !manager.IsSmartcardPresent; i++)
+                    System.Threading.Thread.Sleep(100);
+            }
+        }
+    
+        [TestMethod]
+        public void CreatesEsidByCertificateAndExtractsIt()
+        {
+            var controller = new EhealthCryptoController();
+            string esid = controller.CreateEsidByCertificate("1234567890", Token(), EhtalkMessage, FindCardCertificate("signing"));
+            string identifier;
+            CompositionHashCollection hashes;
+            EsidSignatureStatus status;
+            controller.ExtractPatientIdentifierFromEsid(esid, out identifier, out hashes, out status);
+            Assert.AreEqual("1234567890", identifier);
+            Assert.AreEqual(1, hashes.Count);
+            Assert.AreEqual(EsidSignatureStatus.OK, status);
+        }
+
+        /// <summary>
+        /// The token is registered as GetSamlTokenForHealthProfessional registers the STS's token.
+        /// </summary>
+        [TestMethod]
+        public void TokenRelationshipToCardEndsWhenCardIsTakenOut()
+        {
+            var controller = new EhealthCryptoController();
+            var token = Token();
+            Assert.IsFalse(controller.IsTokenRelationshipToSmartCardValid(token));
+            typeof(EhealthCryptoController).GetMethod("SetIssuedTokenValidity", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(controller, new object[] { token });
+            Assert.IsTrue(controller.IsTokenRelationshipToSmartCardValid(token));
+            SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, false);
+            SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, true);
+            for (int i = 0; i < 100 && controller.IsTokenRelationshipToSmartCardValid(token); i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.IsFalse(controller.IsTokenRelationshipToSmartCardValid(token));
+        }
+
+        const string UseUserStoreKey = "ehealth.welteria.cryptoController.useCertificatesFromUserStore";
+
+        /// <summary>
+        /// Changes a setting of the host configuration, which a new controller reads; null removes it.
+        /// </summary>
+        internal static void SetHostSetting(string key, string value)
+        {
+            var configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            configuration.AppSettings.Settings.Remove(key);
+            if (value != null)
+                configuration.AppSettings.Settings.Add(key, value);
+            configuration.Save();
+        }
+
+        static string Pki(string file)
+        {
+            return Path.Combine(Path.GetDirectoryName(SmartCardsTests.ReadersRoot), "pki", file);
+        }
+
+        [TestMethod]
+        public void UsesCertificatesFromUserStore()
+        {
+            var data = Encoding.UTF8.GetBytes("signed from the user store");
+            var names = new[] { "authentication", "signing", "encryption", "signing2" };
+            SetHostSetting(UseUserStoreKey, "true");
+            SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, false);
+            try
+            {
+                Assert.ThrowsException<CertificateNotFoundException>(() => new EhealthCryptoController().SignByHealthProfessional(data));
+                for (int i = 0; i < 3; i++)
+                {
+                    using (var certmgr = Process.Start(new ProcessStartInfo("certmgr", "-add -c -p stub My \"" + Pki(names[i] + ".pfx") + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+                    {
+                        certmgr.StandardOutput.ReadToEnd();
+                        certmgr.WaitForExit();
+                        Assert.AreEqual(0, certmgr.ExitCode);
+                    }
+                }
+                var controller = new EhealthCryptoController();
+                var signed = new SignedCms();
+                signed.Decode(controller.SignByHealthProfessional(data));
+                signed.CheckSignature(true);
+                Assert.AreEqual(new X509Certificate2(Pki("signing.crt")).Thumbprint, signed.SignerInfos[0].Certificate.Thumbprint);
+                CollectionAssert.AreEqual(data, controller.DecryptDataForHealthProfessional(controller.EncryptForNzis(data)));
+
+                using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Add(new X509Certificate2(Pki("signing2.crt")));
+                }
+                Assert.ThrowsException<TooManyCertificatesFoundException>(() => controller.SignByHealthProfessional(data));
+            }
+            finally
+            {
+                using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    foreach (string name in names)
+                        store.Remove(new X509Certificate2(Pki(name + ".crt")));
+                }
+                SetHostSetting(UseUserStoreKey, "false");
+                SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, true);
+            }
+        }
+
+        [TestMethod]
+        public void RejectsOversizedEsidAndMissingConfigurationKey()
+        {
+            string identifier;
+            CompositionHashCollection hashes;
+            EsidSignatureStatus status;
+            Assert.ThrowsException<ArgumentException>(() => new EhealthCryptoController().ExtractPatientIdentifierFromEsid(new string('A', 11000), out identifier, out hashes, out status));
+            const string key = "ehealth.welteria.cryptoController.nzisServicesCertificatesFile";
+            SetHostSetting(key, null);
+            try
+            {
+                Assert.IsInstanceOfType(Assert.ThrowsException<Exception>(() => new EhealthCryptoController()).InnerException, typeof(ConfigurationException));
+            }
+            finally
+            {
+                SetHostSetting(key, "NzisServicesCertificates.xml");
+            }
+        }
+
+        /// <summary>
+        /// GetPatientData's prompt for a challenge response, on the PIN-pad reader with the eID card.
+        /// </summary>
+        [TestMethod]
+        public void PromptShowsChallengeOnPinPadReaderAndReadsKey()
+        {
+            string display = Path.Combine(SmartCardsTests.ReaderFolder(SmartCardsTests.PinPadReader), "display");
+            File.Delete(display);
+            File.WriteAllText(Path.Combine(SmartCardsTests.ReaderFolder(SmartCardsTests.PinPadReader), "keys"), "4");
+            Assert.AreEqual("4", new PromptForResponse(1).GetResponse("Press 4 to agree"));
+            Assert.AreEqual("0 0 Press 4 to agree", File.ReadAllLines(display)[0]);
+            Assert.ThrowsException<TimeoutException>(() => new PromptForResponse(1).GetResponse("Press 4"));
+            Assert.ThrowsException<IncorrectChallengeFormatException>(() => new PromptForResponse(1).GetResponse("A challenge line that is too long"));
         }
     }
 }

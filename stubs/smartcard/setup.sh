@@ -83,6 +83,12 @@ for container in authentication signing encryption; do
   import_args+=("\\\\.\\$pinpad\\$container" "$pki/$container.pfx")
 done
 
+# A second signing certificate of the same health professional, not on the card: with the others in
+# the user store, two certificates match.
+openssl req -new -newkey rsa:2048 -nodes -config "$pki/openssl.cnf" -subj "$subject" -keyout "$pki/signing2.key" -out "$pki/signing2.csr" 2>/dev/null
+openssl ca -batch -config "$pki/openssl.cnf" -extensions signing -preserveDN -in "$pki/signing2.csr" -out "$pki/signing2.crt" 2>/dev/null
+openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout "pass:$password" -inkey "$pki/signing2.key" -in "$pki/signing2.crt" -out "$pki/signing2.pfx" 2>/dev/null
+
 card="$readers/$pinpad/card"
 echo "3B DF 18 00 81 31 FE 58 00 31 B9 64 05 0E 01 00 73 B4 01 D3 00 00 00 22" > "$card/atr"
 echo "Stub eHealth Card" > "$card/name"

@@ -71,23 +71,32 @@ openssl ca -batch -config "$pki/openssl.cnf" -gencrl -out "$pki/ca.crl.pem" 2>/d
 openssl crl -in "$pki/ca.crl.pem" -outform DER -out "$pki/ca.crl"
 
 subject="/C=SK/O=NCZI/OU=Zdravotnicky pracovnik/OU=Lekar/CN=Jan Tester/serialNumber=HPRO-000000001"
+mcs -nologo -out:"$out/ImportKeys.exe" "$here/ImportKeys.cs"
+# Makes <name>.key, .crt and .pfx with the given extensions. Mono loses the private key of some RSA
+# keys (a few in a hundred), so a new key is made until Mono keeps it.
+certificate() {
+  local name="$1" extensions="$2"
+  until
+    openssl req -new -newkey rsa:2048 -nodes -config "$pki/openssl.cnf" -subj "$subject" \
+      -keyout "$pki/$name.key" -out "$pki/$name.csr" 2>/dev/null
+    openssl ca -batch -config "$pki/openssl.cnf" -extensions "$extensions" -preserveDN \
+      -in "$pki/$name.csr" -out "$pki/$name.crt" 2>/dev/null
+    openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout "pass:$password" \
+      -inkey "$pki/$name.key" -in "$pki/$name.crt" -out "$pki/$name.pfx" 2>/dev/null
+    mono "$out/ImportKeys.exe" --check "$password" "$pki/$name.pfx"
+  do :; done
+}
+
 import_args=()
 for container in authentication signing encryption; do
-  openssl req -new -newkey rsa:2048 -nodes -config "$pki/openssl.cnf" -subj "$subject" \
-    -keyout "$pki/$container.key" -out "$pki/$container.csr" 2>/dev/null
-  openssl ca -batch -config "$pki/openssl.cnf" -extensions "$container" -preserveDN \
-    -in "$pki/$container.csr" -out "$pki/$container.crt" 2>/dev/null
+  certificate "$container" "$container"
   openssl x509 -in "$pki/$container.crt" -outform DER -out "$readers/$pinpad/card/containers/$container.der"
-  openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout "pass:$password" -inkey "$pki/$container.key" -in "$pki/$container.crt" \
-    -out "$pki/$container.pfx" 2>/dev/null
   import_args+=("\\\\.\\$pinpad\\$container" "$pki/$container.pfx")
 done
 
 # A second signing certificate of the same health professional, not on the card: with the others in
 # the user store, two certificates match.
-openssl req -new -newkey rsa:2048 -nodes -config "$pki/openssl.cnf" -subj "$subject" -keyout "$pki/signing2.key" -out "$pki/signing2.csr" 2>/dev/null
-openssl ca -batch -config "$pki/openssl.cnf" -extensions signing -preserveDN -in "$pki/signing2.csr" -out "$pki/signing2.crt" 2>/dev/null
-openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout "pass:$password" -inkey "$pki/signing2.key" -in "$pki/signing2.crt" -out "$pki/signing2.pfx" 2>/dev/null
+certificate signing2 signing
 
 card="$readers/$pinpad/card"
 echo "3B DF 18 00 81 31 FE 58 00 31 B9 64 05 0E 01 00 73 B4 01 D3 00 00 00 22" > "$card/atr"
@@ -98,7 +107,10 @@ echo "00112233445566778899AABBCCDDEEFF" > "$card/guid"
 echo "0F 04 42 33 00 01  10 04 42 33 00 02  05 04 42 33 00 03  11 04 42 33 00 04" > "$readers/$pinpad/features"
 echo "16 2" > "$readers/$pinpad/display_properties"
 
-mcs -nologo -out:"$out/ImportKeys.exe" "$here/ImportKeys.cs"
+# The NZIS services' certificates file, listing the card's encryption certificate, for the examples.
+encryption=$(base64 -w0 "$readers/$pinpad/card/containers/encryption.der")
+echo "<NzisServicesCertificates><Certificate purpose=\"NzisBaseServices\">$encryption</Certificate><Certificate purpose=\"EsidEncryption\">$encryption</Certificate></NzisServicesCertificates>" > "$out/NzisServicesCertificates.xml"
+
 mono "$out/ImportKeys.exe" "$csp" "$password" "${import_args[@]}"
 certmgr -add -c -m Trust "$pki/ca.crt" >/dev/null
 certmgr -add -crl -m CA "$pki/ca.crl" >/dev/null

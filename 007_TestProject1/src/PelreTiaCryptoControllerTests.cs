@@ -104,8 +104,7 @@ namespace TestProject1
             Assert.IsTrue(controller.IsTokenRelationshipToSmartCardValid(token));
             SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, false);
             SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, true);
-            for (int i = 0; i < 100 && controller.IsTokenRelationshipToSmartCardValid(token); i++)
-                System.Threading.Thread.Sleep(100);
+            SmartCardsTests.WaitUntil(() => !controller.IsTokenRelationshipToSmartCardValid(token));
             Assert.IsFalse(controller.IsTokenRelationshipToSmartCardValid(token));
         }
 

@@ -38,9 +38,17 @@ namespace TestProject1
             string card = Path.Combine(ReaderFolder(reader), "card"), away = card + ".out";
             if (insert) Directory.Move(away, card); else Directory.Move(card, away);
             var manager = SmartCardManager.GetManager();
-            for (int i = 0; i < 100 && manager.CheckIfCardPresent(reader) != insert; i++)
-                Thread.Sleep(100);
+            WaitUntil(() => manager.CheckIfCardPresent(reader) == insert);
             Assert.AreEqual(insert, manager.CheckIfCardPresent(reader));
+        }
+
+        /// <summary>
+        /// Waits up to ten seconds for the stand-in's change to reach the manager's watcher.
+        /// </summary>
+        internal static void WaitUntil(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+                Thread.Sleep(100);
         }
 
         [TestMethod]

@@ -87,6 +87,14 @@ namespace TestProject1
         {
             var controller = new EhealthCryptoController();
             string esid = controller.CreateEsid("1234567890", Token(), EhtalkMessage);
+            AssertExtractsPatientIdentifier(controller, esid);
+        }
+
+        /// <summary>
+        /// The ESID gives back the identifier, the eHtalkMessage's one composition and a good signature.
+        /// </summary>
+        static void AssertExtractsPatientIdentifier(EhealthCryptoController controller, string esid)
+        {
             string identifier;
             CompositionHashCollection hashes;
             EsidSignatureStatus status;
@@ -144,16 +152,14 @@ namespace TestProject1
             try
             {
                 var manager = PelreTia.Security.SmartCards.SmartCardManager.GetManager();
-                for (int i = 0; i < 100 && manager.IsSmartcardReaderPresent; i++)
-                    System.Threading.Thread.Sleep(100);
+                SmartCardsTests.WaitUntil(() => !manager.IsSmartcardReaderPresent);
                 Assert.ThrowsException<PelreTia.Security.SmartCards.NoSmartcardReadersException>(() => controller.SignByHealthProfessional(new byte[] { 1 }));
             }
             finally
             {
                 Directory.Move(away, SmartCardsTests.ReadersRoot);
                 var manager = PelreTia.Security.SmartCards.SmartCardManager.GetManager();
-                for (int i = 0; i < 100 && !manager.IsSmartcardPresent; i++)
-                    System.Threading.Thread.Sleep(100);
+                SmartCardsTests.WaitUntil(() => manager.IsSmartcardPresent);
             }
         }
     
@@ -162,13 +168,7 @@ namespace TestProject1
         {
             var controller = new EhealthCryptoController();
             string esid = controller.CreateEsidByCertificate("1234567890", Token(), EhtalkMessage, FindCardCertificate("signing"));
-            string identifier;
-            CompositionHashCollection hashes;
-            EsidSignatureStatus status;
-            controller.ExtractPatientIdentifierFromEsid(esid, out identifier, out hashes, out status);
-            Assert.AreEqual("1234567890", identifier);
-            Assert.AreEqual(1, hashes.Count);
-            Assert.AreEqual(EsidSignatureStatus.OK, status);
+            AssertExtractsPatientIdentifier(controller, esid);
         }
 
         /// <summary>
@@ -184,8 +184,7 @@ namespace TestProject1
             Assert.IsTrue(controller.IsTokenRelationshipToSmartCardValid(token));
             SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, false);
             SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, true);
-            for (int i = 0; i < 100 && controller.IsTokenRelationshipToSmartCardValid(token); i++)
-                System.Threading.Thread.Sleep(100);
+            SmartCardsTests.WaitUntil(() => !controller.IsTokenRelationshipToSmartCardValid(token));
             Assert.IsFalse(controller.IsTokenRelationshipToSmartCardValid(token));
         }
 

@@ -29,6 +29,7 @@ namespace PelreTia.Security.SmartCards
 
         readonly string _ReaderName;
         readonly SmartCardManager _Manager;
+        Dictionary<SmartCardReaderFeature, uint> _FeatureControlCodes;
 
         internal SmartCardReader(string readerName, SmartCardManager manager)
         {
@@ -120,17 +121,21 @@ namespace PelreTia.Security.SmartCards
 
         /// <summary>
         /// The GET_FEATURE_REQUEST answer is a list of TLVs: the feature tag, the length (4) and the
-        /// control code in big-endian order.
+        /// control code in big-endian order. A reader's features don't change, so it is asked once.
         /// </summary>
         Dictionary<SmartCardReaderFeature, uint> GetFeatureControlCodes()
         {
-            byte[] tlvs = _Manager.GetReaderSupportedFeaturesControlCodes(_ReaderName);
-            var controlCodes = new Dictionary<SmartCardReaderFeature, uint>();
-            for (int i = 0; i + 6 <= tlvs.Length; i += 2 + tlvs[i + 1])
+            if (_FeatureControlCodes == null)
             {
-                controlCodes[(SmartCardReaderFeature)tlvs[i]] = (uint)(tlvs[i + 2] << 24 | tlvs[i + 3] << 16 | tlvs[i + 4] << 8 | tlvs[i + 5]);
+                byte[] tlvs = _Manager.GetReaderSupportedFeaturesControlCodes(_ReaderName);
+                var controlCodes = new Dictionary<SmartCardReaderFeature, uint>();
+                for (int i = 0; i + 6 <= tlvs.Length; i += 2 + tlvs[i + 1])
+                {
+                    controlCodes[(SmartCardReaderFeature)tlvs[i]] = (uint)(tlvs[i + 2] << 24 | tlvs[i + 3] << 16 | tlvs[i + 4] << 8 | tlvs[i + 5]);
+                }
+                _FeatureControlCodes = controlCodes;
             }
-            return controlCodes;
+            return _FeatureControlCodes;
         }
     }
 }

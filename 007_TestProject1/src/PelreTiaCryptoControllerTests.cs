@@ -1,14 +1,17 @@
 using System;
+using System.IdentityModel.Selectors;
 using System.IdentityModel.Tokens;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
+using System.ServiceModel;
 using System.Text;
 using System.Xml;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using PelreTia.Ehealth.CryptoController;
+using Welteria.Services.Contracts;
 
 namespace TestProject1
 {
@@ -132,6 +135,20 @@ namespace TestProject1
             {
                 File.Move(config + ".away", config);
             }
+        }
+
+        /// <summary>
+        /// eHealthDLL and the presence confirmation set the factory's credentials, then make the channel.
+        /// </summary>
+        [TestMethod]
+        public void IssuedTokenChannelKeepsFactoryCredentials()
+        {
+            var factory = new ChannelFactory<IPatientPresenceConfirmationService>(new BasicHttpBinding(), new EndpointAddress("http://localhost/presence"));
+            factory.Credentials.ServiceCertificate.Authentication.TrustedStoreLocation = StoreLocation.LocalMachine;
+            var token = Token();
+            PelreTia.Ehealth.CryptoController.IdentityModel.IdentityModelExtensions.CreateChannelWithIssuedToken(factory, token);
+            Assert.AreEqual(StoreLocation.LocalMachine, factory.Credentials.ServiceCertificate.Authentication.TrustedStoreLocation);
+            Assert.AreSame(token, factory.Credentials.CreateSecurityTokenManager().CreateSecurityTokenProvider(new SecurityTokenRequirement()).GetToken(TimeSpan.Zero));
         }
 
         [TestMethod]

@@ -188,6 +188,20 @@ namespace TestProject1
             Assert.IsFalse(controller.IsTokenRelationshipToSmartCardValid(token));
         }
 
+        /// <summary>
+        /// The token and the patient data requests are built and reach the STS channel, which
+        /// Mono's WCF cannot open (README).
+        /// </summary>
+        [TestMethod]
+        public void TokenAndPatientDataRequestsReachTheStsChannel()
+        {
+            var controller = new EhealthCryptoController();
+            var tokenFailure = Assert.ThrowsException<RequestedOperationFailedException>(() => controller.GetSamlTokenForHealthProfessional("https://localhost:8443/target"));
+            StringAssert.Contains(tokenFailure.InnerException.Message, "IRequestSessionChannel is not supported");
+            var dataFailure = Assert.ThrowsException<RequestedOperationFailedException>(() => controller.GetPatientData(PatientData.JruzIdentifier));
+            StringAssert.Contains(dataFailure.Message, "IRequestSessionChannel is not supported");
+        }
+
         const string UseUserStoreKey = "ehealth.welteria.cryptoController.useCertificatesFromUserStore";
 
         /// <summary>

@@ -1578,7 +1578,7 @@ namespace Welteria.Client
 
             // The channel is created with the issued SAML token, which the federation binding
             // presents to the service.
-            var serviceClient = factory.CreateChannelWithIssuedToken(securityToken);
+            var serviceClient = IdentityModelExtensions.CreateChannelWithIssuedToken(factory, securityToken);
             return serviceClient;
         }
 

@@ -70,7 +70,9 @@ namespace Welteria.IdentityModel
                 IssuerBinding = issuerBinding,
                 TargetAddress = new EndpointAddress(targetServiceUri),
                 MessageSecurityVersion = MessageSecurityVersion.WSSecurity11WSTrustFebruary2005WSSecureConversationFebruary2005WSSecurityPolicy11BasicSecurityProfile10,
-                SecurityTokenSerializer = new WSSecurityTokenSerializer(SecurityVersion.WSSecurity11, TrustVersion.WSTrustFeb2005, SecureConversationVersion.WSSecureConversationFeb2005, true, null, null, null),
+                SecurityAlgorithmSuite = SecurityAlgorithmSuite.Default,
+                // Trust and secure conversation are February 2005, this serializer's defaults.
+                SecurityTokenSerializer = new WSSecurityTokenSerializer(SecurityVersion.WSSecurity11, true),
             };
             provider.IssuerChannelBehaviors.Add(credentials);
             return provider;

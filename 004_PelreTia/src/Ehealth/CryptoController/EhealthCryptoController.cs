@@ -1019,7 +1019,7 @@ namespace PelreTia.Ehealth.CryptoController
             // token and never prompts.
             channelFactory.Credentials.SupportInteractive = false;
                         
-            IPatientPresenceConfirmationService ppcService = channelFactory.CreateChannelWithIssuedToken(patientAuthenticationSecurityToken);
+            IPatientPresenceConfirmationService ppcService = IdentityModelExtensions.CreateChannelWithIssuedToken(channelFactory, patientAuthenticationSecurityToken);
 
             string result = ppcService.GetConfirmation("8000054545454545", transactionIdentifier);
             return result;

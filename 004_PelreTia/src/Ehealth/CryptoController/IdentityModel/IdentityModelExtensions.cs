@@ -1,25 +1,18 @@
 namespace PelreTia.Ehealth.CryptoController.IdentityModel
 {
-    using System;
     using System.IdentityModel.Tokens;
     using System.ServiceModel;
-    using System.ServiceModel.Description;
 
     public static class IdentityModelExtensions
     {
         /// <summary>
         /// Creates a channel that presents the given issued token: the factory's client credentials
-        /// are swapped for credentials that carry the token.
+        /// are swapped for a copy of them that carries the token, so their settings reach the channel.
         /// </summary>
-        public static T CreateChannelWithIssuedToken<T>(this ChannelFactory<T> channelFactory, SecurityToken token)
+        public static T CreateChannelWithIssuedToken<T>(this ChannelFactory<T> channelFactory, SecurityToken token) where T : class
         {
-            if (channelFactory == null)
-                throw new ArgumentNullException("channelFactory");
-
-            channelFactory.Endpoint.Behaviors.Remove<ClientCredentials>();
-            channelFactory.Endpoint.Behaviors.Add(new IssuedSecurityTokenClientCredentials(token));
-
-            return channelFactory.CreateChannel();
+            Welteria.IdentityModel.IdentityModelExtensions.ConfigureChannelFactory(channelFactory);
+            return Welteria.IdentityModel.IdentityModelExtensions.CreateChannelWithIssuedToken(channelFactory, token);
         }
     }
 }

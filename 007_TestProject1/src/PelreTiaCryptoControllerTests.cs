@@ -102,13 +102,7 @@ namespace TestProject1
         {
             var controller = Activated();
             var token = Token();
-            Assert.IsFalse(controller.IsTokenRelationshipToSmartCardValid(token));
-            typeof(EhealthCryptoController).GetMethod("SetIssuedTokenValidity", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(controller, new object[] { token });
-            Assert.IsTrue(controller.IsTokenRelationshipToSmartCardValid(token));
-            SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, false);
-            SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, true);
-            SmartCardsTests.WaitUntil(() => !controller.IsTokenRelationshipToSmartCardValid(token));
-            Assert.IsFalse(controller.IsTokenRelationshipToSmartCardValid(token));
+            WelteriaClientTests.AssertTokenRelationshipEndsWhenCardIsTakenOut(controller, token, () => controller.IsTokenRelationshipToSmartCardValid(token));
         }
 
         [TestMethod]

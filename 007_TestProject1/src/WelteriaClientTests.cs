@@ -179,13 +179,22 @@ namespace TestProject1
         {
             var controller = new EhealthCryptoController();
             var token = Token();
-            Assert.IsFalse(controller.IsTokenRelationshipToSmartCardValid(token));
-            typeof(EhealthCryptoController).GetMethod("SetIssuedTokenValidity", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(controller, new object[] { token });
-            Assert.IsTrue(controller.IsTokenRelationshipToSmartCardValid(token));
+            AssertTokenRelationshipEndsWhenCardIsTakenOut(controller, token, () => controller.IsTokenRelationshipToSmartCardValid(token));
+        }
+
+        /// <summary>
+        /// Either controller: the token is registered through its SetIssuedTokenValidity, then the
+        /// card is taken out and put back.
+        /// </summary>
+        internal static void AssertTokenRelationshipEndsWhenCardIsTakenOut(object controller, SecurityToken token, Func<bool> isValid)
+        {
+            Assert.IsFalse(isValid());
+            controller.GetType().GetMethod("SetIssuedTokenValidity", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(controller, new object[] { token });
+            Assert.IsTrue(isValid());
             SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, false);
             SmartCardsTests.MoveCard(SmartCardsTests.PinPadReader, true);
-            SmartCardsTests.WaitUntil(() => !controller.IsTokenRelationshipToSmartCardValid(token));
-            Assert.IsFalse(controller.IsTokenRelationshipToSmartCardValid(token));
+            SmartCardsTests.WaitUntil(() => !isValid());
+            Assert.IsFalse(isValid());
         }
 
         /// <summary>

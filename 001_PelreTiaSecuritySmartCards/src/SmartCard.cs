@@ -15,12 +15,12 @@ namespace PelreTia.Security.SmartCards
         const int SCARD_AUTOALLOCATE = -1;
 
         /// <summary>
-        /// Shifts the class into the bits above bit 17 and ORs the value into the low bits, for
-        /// example class 7 and 0x0100 give 0xE0100.
+        /// Shifts the class into the bits from bit 16 and ORs the value into the low bits, for
+        /// example class 7 and 0x0100 give 0x70100.
         /// </summary>
         static uint SCardAttrValue(uint attrClass, uint val)
         {
-            return (uint)((attrClass << 17) | (val));
+            return (uint)((attrClass << 16) | (val));
         }
 
         public static uint VENDOR_NAME
@@ -67,6 +67,8 @@ namespace PelreTia.Security.SmartCards
             {
                 // The identifier is read from the card only on first access and cached after that,
                 // so later reads need no crypto context.
+                if (_CardIdentifier == null && !IsIntroduced)
+                    throw new UnknownSmartCardException(String.Format("Unable to get an identifier of a smart card inserted in the reader \"{0}\". Unknown card.", Reader));
                 if (_CardIdentifier == null)
                     using (var cryptoprovider = EstablishCryptoContextByCardInfo(this))
                     {
@@ -85,16 +87,13 @@ namespace PelreTia.Security.SmartCards
 
         SmartcardReaderStateChangeHandler _SmartcardReaderStateChangeHandler;
         /// <summary>
-        /// The handler is attached before connecting, so if the constructor throws it stays
-        /// subscribed to the manager and Dispose is never called.
+        /// The handler is attached after connecting, so a constructor that throws leaves nothing
+        /// subscribed to the manager.
         /// </summary>
         internal SmartCard(string readerName, SmartCardManager manager)
         {
             Reader = readerName;
             Manager = manager;
-
-            _SmartcardReaderStateChangeHandler = new SmartcardReaderStateChangeHandler(Manager_ReaderStateChanged);
-            Manager.ReaderStateChanged += _SmartcardReaderStateChangeHandler;
 
             using (var connection = Connect())
             {
@@ -115,9 +114,8 @@ namespace PelreTia.Security.SmartCards
 
                     resultCode = (WinApiResultCodes)WinscardUnsafeMethods.ListCards(Manager.CurrentContext, ptrAtr, null, 0, csNames, ref size);
 
-                    // This tests the result of the size query, not the result of the second
-                    // ListCards call stored in resultCode.
-                    if (_LastResultCode == 0)
+                    // Names come only from a second ListCards call that succeeded.
+                    if (resultCode == WinApiResultCodes.SCARD_S_SUCCESS)
                     {
                         // The result is a multi-string: names are separated by NUL and end with a
                         // double NUL, so empty entries are dropped.
@@ -126,6 +124,9 @@ namespace PelreTia.Security.SmartCards
                     Marshal.FreeHGlobal(ptrAtr);
                 }
             }
+
+            _SmartcardReaderStateChangeHandler = new SmartcardReaderStateChangeHandler(Manager_ReaderStateChanged);
+            Manager.ReaderStateChanged += _SmartcardReaderStateChangeHandler;
         }
 
         #region Logic
@@ -172,21 +173,19 @@ namespace PelreTia.Security.SmartCards
                         CertificateContext cStruct = new CertificateContext();
                         IntPtr intPtr = WincryptUnsafeMethods.CertCreateCertificateContext(CertificateEncodingType.X509AsnEncoding, certBytes, len);
 
+                        // A certificate whose context cannot be created is skipped.
                         if (intPtr != IntPtr.Zero)
                         {
-                            // If the context cannot be created, cStruct keeps its default values
-                            // and the copy below works on an empty pointer.
                             cStruct = (CertificateContext)Marshal.PtrToStructure(intPtr, typeof(CertificateContext));
+                            byte[] certEncodedBytes = new byte[cStruct.cbCertEncoded];
+                            Marshal.Copy(cStruct.pbCertEncoded, certEncodedBytes, 0, cStruct.cbCertEncoded);
+
+                            // Only the key-exchange key pair is examined, and its private key is
+                            // opened from the machine key store with the existing key and attached
+                            // with CopyWithPrivateKey, which the copy keeps.
+                            var cert = new X509SmartCardCertificate2(new X509Certificate2(certEncodedBytes).CopyWithPrivateKey(PrivateKey(userKeySpecification, providerName, containerName)), Reader, ATR);
+                            certList.Add(cert);
                         }
-                        byte[] certEncodedBytes = new byte[cStruct.cbCertEncoded];
-                        Marshal.Copy(cStruct.pbCertEncoded, certEncodedBytes, 0, cStruct.cbCertEncoded);
-
-                        // Only the key-exchange key pair is examined, and its private key is
-                        // opened from the machine key store with the existing key and attached
-                        // with CopyWithPrivateKey, which the copy keeps.
-                        var cert = new X509SmartCardCertificate2(new X509Certificate2(certEncodedBytes).CopyWithPrivateKey(PrivateKey(userKeySpecification, providerName, containerName)), Reader, ATR);
-                        certList.Add(cert);
-
                     }
 
                 }
@@ -370,10 +369,10 @@ namespace PelreTia.Security.SmartCards
             }
 
             // ERROR_NO_MORE_ITEMS leaves the result as null; every other failure is raised as an
-            // exception built from the Win32 code.
+            // exception built from the code, a Win32Exception for a code that is not an HRESULT.
             if (!success && _LastResultCode != WinApiResultCodes.ERROR_NO_MORE_ITEMS)
             {
-                throw Marshal.GetExceptionForHR((int)_LastResultCode);
+                throw Marshal.GetExceptionForHR((int)_LastResultCode) ?? new System.ComponentModel.Win32Exception((int)_LastResultCode);
             }
             return uid;
         }

@@ -48,6 +48,10 @@ namespace PelreTia.Security.SmartCards
         /// Determines wheter the current instance of <see cref="SmartCardManager">SmartCardManager</see> has been disposed.
         /// </summary>
         private bool _Disposed;
+        /// <summary>
+        /// Set by the monitoring worker when its loop has ended.
+        /// </summary>
+        private volatile bool _MonitoringEnded;
 
         /// <summary>
         /// Gets the current context handle.
@@ -436,7 +440,7 @@ namespace PelreTia.Security.SmartCards
             ReaderState readerState = ReaderState.None;
 
             // A failure here is the only exception that escapes this method. Everything inside the
-            // loop is swallowed by the catch at its end, and the loop goes on.
+            // loop is swallowed by the catch at its end, and the loop goes on after a pause.
             SafeSmartcardContextHandle localContext = this.EstablishLocalContext();
 
             //Continuosly working in background (actualy it works into a thread pool and has reservation for thread OS work)
@@ -451,6 +455,11 @@ namespace PelreTia.Security.SmartCards
                         e.Cancel = true;
                         break;
                     }
+
+                    // A local context that could not be re-established after the service stopped
+                    // is tried again here.
+                    if (localContext == null)
+                        localContext = this.EstablishLocalContext();
 
                     // Each pass relists the readers and rebuilds the array with dwCurrentState set
                     // to the state just read. Readers attached or removed are picked up this way,
@@ -589,8 +598,14 @@ namespace PelreTia.Security.SmartCards
                 }
                 catch (Exception)
                 {
+                    // A failed pass is retried after a pause rather than at once.
+                    System.Threading.Thread.Sleep(500);
                 }
             }
+
+            if (localContext != null)
+                localContext.Close();
+            this._MonitoringEnded = true;
         }
 
         /// <summary>
@@ -675,7 +690,7 @@ namespace PelreTia.Security.SmartCards
         /// </summary>
         private void EstablishGlobalContext()
         {
-            lock (new SafeSmartcardContextHandle())
+            lock (_SyncRoot)
             {
                 this._CurrentContext = this.EstablishLocalContext();
             }
@@ -875,12 +890,14 @@ namespace PelreTia.Security.SmartCards
         internal String GetCryptoServiceProviderByCardName(string cardName)
         {
             // Uses the field directly rather than CurrentContext, so a nulled or closed context is
-            // not re-established here. The first call only asks for the required length, and only
-            // the second call's result is checked; a failure gives null.
+            // not re-established here. The first call only asks for the required length; a failure
+            // of either call gives null.
             string providerName = null;
             int bufSize = -1;
 
             long result = WinscardUnsafeMethods.SCardGetCardTypeProviderName(this._CurrentContext, cardName, AssociatedProvider.CryptographicServiceProvider, null, ref bufSize);
+            if (result != 0)
+                return null;
             providerName = new string('\0', (int)bufSize);
 
             result = WinscardUnsafeMethods.SCardGetCardTypeProviderName(this._CurrentContext, cardName, AssociatedProvider.CryptographicServiceProvider, providerName, ref bufSize);
@@ -1011,6 +1028,9 @@ namespace PelreTia.Security.SmartCards
                 // the global context afterwards. Repeated calls only set the flag again.
                 this.StopMonitoringThread(500);
                 this._CurrentContext.Dispose();
+                // The next GetManager call builds a new manager instead of returning this one.
+                if (_Instance == this)
+                    _Instance = null;
             }
 
             this._Disposed = true;
@@ -1028,9 +1048,10 @@ namespace PelreTia.Security.SmartCards
 
             this._ReadersMonitoringWorker.CancelAsync();
 
-            // Waits through at least timeout one-millisecond sleeps, and for as long as the worker
-            // stays busy, which can include the rest of its 3000 ms wait.
-            while (this._ReadersMonitoringWorker.IsBusy || attempt < timeout)
+            // Waits through at least timeout one-millisecond sleeps, and for as long as the worker's
+            // loop runs, which can include the rest of its 3000 ms wait. IsBusy alone would clear
+            // only once the completion is posted to this thread's synchronization context.
+            while ((this._ReadersMonitoringWorker.IsBusy && !this._MonitoringEnded) || attempt < timeout)
             {
                 //Let backgroung thread possibly get out from its work
                 System.Threading.Thread.Sleep(1);

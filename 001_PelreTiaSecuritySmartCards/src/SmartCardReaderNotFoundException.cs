@@ -7,11 +7,7 @@ namespace PelreTia.Security.SmartCards
     {
         const int SmartcardReaderNotFoundExceptionHResult = unchecked((int)0xE8002005);
 
-        /// <summary>
-        /// This constructor sets the HResult twice, once through the chained constructor and once
-        /// here; both assignments use the same value.
-        /// </summary>
-        internal SmartCardReaderNotFoundException() : this("Smart card reader not found.")
+        internal SmartCardReaderNotFoundException() : base("Smart card reader not found.")
         {
             HResult = SmartcardReaderNotFoundExceptionHResult;
         }

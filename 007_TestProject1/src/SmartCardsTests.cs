@@ -171,6 +171,8 @@ namespace TestProject1
             var manager = SmartCardManager.GetManager();
             Assert.ThrowsException<SmartCardReaderNotFoundException>(() => manager.CheckIfCardPresent("No Such Reader"));
             Assert.ThrowsException<NotImplementedException>(() => manager.FindCard(CardAtr, "FF-00"));
+            Assert.IsNull(typeof(SmartCardManager).GetMethod("GetCryptoServiceProviderByCardName", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(manager, new object[] { "No Such Card" }));
             string away = ReadersRoot + ".away";
             Directory.Move(ReadersRoot, away);
             try
@@ -181,6 +183,34 @@ namespace TestProject1
             {
                 Directory.Move(away, ReadersRoot);
             }
+        }
+
+        /// <summary>
+        /// A UI thread busy in Dispose never runs what is posted to its synchronization context.
+        /// </summary>
+        sealed class BusyUiThreadContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback callback, object state) { }
+        }
+
+        [TestMethod]
+        public void DisposeReturnsOnBusyUiThreadAndNextManagerWorks()
+        {
+            SmartCardManager disposed = null;
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BusyUiThreadContext());
+                SmartCardManager.GetManager().Dispose();
+                disposed = SmartCardManager.GetManager();
+                disposed.Dispose();
+            }) { IsBackground = true };
+            thread.Start();
+            Assert.IsTrue(thread.Join(20000), "Dispose returns");
+            var manager = SmartCardManager.GetManager();
+            Assert.AreNotSame(disposed, manager);
+            Assert.IsTrue(manager.IsSmartcardPresent);
+            MoveCard(PinPadReader, false);
+            MoveCard(PinPadReader, true);
         }
 
         [TestMethod]

@@ -3,8 +3,7 @@ namespace PelreTia.Security.SmartCards.Internals
     using System.Diagnostics.CodeAnalysis;
 
     /// <summary>
-    /// Values must stay as given, since they are passed as raw flag bits when a context is
-    /// acquired.
+    /// The platform's flag bits, passed as they are when a context is acquired.
     /// </summary>
     [SuppressMessage("ReSharper", "InconsistentNaming")]
     [SuppressMessage("ReSharper", "UnusedMember.Global")]
@@ -13,8 +12,8 @@ namespace PelreTia.Security.SmartCards.Internals
         None = 0,
         Silent = 0x00000040,
         NewKeyset = 0x00000008,
-        DeleteKeyset = 0x00000016,
-        MachineKeyset = 0x00000032,
+        DeleteKeyset = 0x00000010,
+        MachineKeyset = 0x00000020,
         Verify = 0xf0000000
     }
 }

@@ -115,7 +115,7 @@ namespace PelreTia.Security.SmartCards.Internals
         /// <summary>
         /// Crypto provider errors from the 0x8009 range, sign-extended like the card codes.
         /// </summary>
-        NTE_PROV_TYPE_NO_MATCH = unchecked((int)0x80090017),
+        NTE_PROV_TYPE_NO_MATCH = unchecked((int)0x8009001B),
         NTE_BAD_KEYSET = unchecked((int)0x80090016),
         NTE_KEYSET_NOT_DEF = unchecked((int)0x80090019), // Keyset does not exist
         NTE_NO_KEY = unchecked((int)0x8009000D),

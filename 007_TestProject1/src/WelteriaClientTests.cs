@@ -59,12 +59,18 @@ namespace TestProject1
             var encrypted = controller.EncryptForNzis(data);
             CollectionAssert.AreNotEqual(data, encrypted);
             CollectionAssert.AreEqual(data, controller.DecryptDataForHealthProfessional(encrypted));
+            var byKeyIdentifier = new EnvelopedCms(new ContentInfo(data));
+            byKeyIdentifier.Encrypt(new CmsRecipient(SubjectIdentifierType.SubjectKeyIdentifier, new X509Certificate2(Container("encryption"))));
+            CollectionAssert.AreEqual(data, controller.DecryptDataForHealthProfessional(byKeyIdentifier.Encode()));
         }
 
         [TestMethod]
         public void GetsHealthProfessionalIdentifier()
         {
             Assert.AreEqual("HPRO-000000001", new EhealthCryptoController().GetHealthProfessionalIdentifier());
+            var serialNumberNotFirst = new X509Certificate2(Pki("untrusted.crt"));
+            Assert.AreEqual("HPRO-000000002", typeof(EhealthCryptoController).GetMethod("ExtractHealthProfessionalIdentifierFromCertificate", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(new EhealthCryptoController(), new object[] { serialNumberNotFirst }));
         }
     
         /// <summary>
@@ -104,6 +110,18 @@ namespace TestProject1
             Assert.AreEqual(EsidSignatureStatus.OK, status);
         }
     
+        /// <summary>
+        /// ProtectedValue's padding, around a value that ends in a zero byte (Mono has no
+        /// ProtectedMemory for the rest).
+        /// </summary>
+        [TestMethod]
+        public void ProtectedValuePaddingKeepsTrailingZero()
+        {
+            Func<string, byte[], byte[]> call = (name, data) => (byte[])typeof(ProtectedValue).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { data });
+            var value = new byte[] { 1, 0 };
+            CollectionAssert.AreEqual(value, call("UnwrapData", call("WrapData", value)));
+        }
+
         [TestMethod]
         public void SignsXmlDocumentByHealthProfessional()
         {
@@ -169,6 +187,27 @@ namespace TestProject1
             var controller = new EhealthCryptoController();
             string esid = controller.CreateEsidByCertificate("1234567890", Token(), EhtalkMessage, FindCardCertificate("signing"));
             AssertExtractsPatientIdentifier(controller, esid);
+        }
+
+        /// <summary>
+        /// A good signature by a signer that no trusted CA issued is reported, not thrown; a
+        /// signature whose signer certificate is missing is a bad signature.
+        /// </summary>
+        [TestMethod]
+        public void EsidOfUntrustedSignerExtractsAsUnableToVerifySigner()
+        {
+            var controller = new EhealthCryptoController();
+            var untrusted = new X509Certificate2(Pki("untrusted.pfx"), "stub", X509KeyStorageFlags.Exportable);
+            string identifier;
+            CompositionHashCollection hashes;
+            EsidSignatureStatus status;
+            controller.ExtractPatientIdentifierFromEsid(controller.CreateEsidByCertificate("1234567890", Token(), EhtalkMessage, untrusted), out identifier, out hashes, out status);
+            Assert.AreEqual("1234567890", identifier);
+            Assert.AreEqual(EsidSignatureStatus.UnableToVerifySigner, status);
+
+            var withoutCertificate = new SignedCms(new ContentInfo(new byte[] { 1 }));
+            withoutCertificate.ComputeSignature(new CmsSigner(untrusted) { IncludeOption = X509IncludeOption.None });
+            Assert.AreEqual(unchecked((int)0x80090006), Assert.ThrowsException<System.Security.Cryptography.CryptographicException>(() => Helper.VerifySignatureUsingBC(withoutCertificate.Encode(), true)).HResult);
         }
 
         /// <summary>
@@ -306,6 +345,7 @@ namespace TestProject1
             File.WriteAllText(Path.Combine(SmartCardsTests.ReaderFolder(SmartCardsTests.PinPadReader), "keys"), "4");
             Assert.AreEqual("4", new PromptForResponse(1).GetResponse("Press 4 to agree"));
             Assert.AreEqual("0 0 Press 4 to agree", File.ReadAllLines(display)[0]);
+            Assert.AreEqual("1 0", File.ReadAllText(Path.Combine(SmartCardsTests.ReaderFolder(SmartCardsTests.PinPadReader), "cursor")), "a full last line puts the cursor on the next row");
             Assert.ThrowsException<TimeoutException>(() => new PromptForResponse(1).GetResponse("Press 4"));
             Assert.ThrowsException<IncorrectChallengeFormatException>(() => new PromptForResponse(1).GetResponse("A challenge line that is too long"));
         }

@@ -74,13 +74,19 @@ subject="/C=SK/O=NCZI/OU=Zdravotnicky pracovnik/OU=Lekar/CN=Jan Tester/serialNum
 mcs -nologo -out:"$out/ImportKeys.exe" "$here/ImportKeys.cs"
 # Makes <name>.key, .crt and .pfx with the given extensions. Mono loses the private key of some RSA
 # keys (a few in a hundred), so a new key is made until Mono keeps it.
+# With no extensions, a self-signed certificate of the given subject, which no trusted CA issued.
 certificate() {
-  local name="$1" extensions="$2"
+  local name="$1" extensions="${2:-}"
   until
-    openssl req -new -newkey rsa:2048 -nodes -config "$pki/openssl.cnf" -subj "$subject" \
-      -keyout "$pki/$name.key" -out "$pki/$name.csr" 2>/dev/null
-    openssl ca -batch -config "$pki/openssl.cnf" -extensions "$extensions" -preserveDN \
-      -in "$pki/$name.csr" -out "$pki/$name.crt" 2>/dev/null
+    if [ -n "$extensions" ]; then
+      openssl req -new -newkey rsa:2048 -nodes -config "$pki/openssl.cnf" -subj "$subject" \
+        -keyout "$pki/$name.key" -out "$pki/$name.csr" 2>/dev/null
+      openssl ca -batch -config "$pki/openssl.cnf" -extensions "$extensions" -preserveDN \
+        -in "$pki/$name.csr" -out "$pki/$name.crt" 2>/dev/null
+    else
+      openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -config "$pki/openssl.cnf" -subj "${3:-$subject}" \
+        -keyout "$pki/$name.key" -out "$pki/$name.crt" 2>/dev/null
+    fi
     openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout "pass:$password" \
       -inkey "$pki/$name.key" -in "$pki/$name.crt" -out "$pki/$name.pfx" 2>/dev/null
     mono "$out/ImportKeys.exe" --check "$password" "$pki/$name.pfx"
@@ -97,6 +103,8 @@ done
 # A second signing certificate of the same health professional, not on the card: with the others in
 # the user store, two certificates match.
 certificate signing2 signing
+# An untrusted signer whose serial number is not the first attribute of its subject.
+certificate untrusted "" "/serialNumber=HPRO-000000002/CN=Untrusted signer"
 
 card="$readers/$pinpad/card"
 echo "3B DF 18 00 81 31 FE 58 00 31 B9 64 05 0E 01 00 73 B4 01 D3 00 00 00 22" > "$card/atr"

@@ -14,6 +14,7 @@
  *   display_properties       "characters rows" of the reader's display
  *   display                  every WRITE_DISPLAY is appended here as "row column text"
  *   keys                     the keys GET_KEY returns, one byte a call (none left: a time-out)
+ *   cursor                   "row column" where the last GET_KEY put the key-entry cursor
  * Strings are UTF-16 and structures have the Windows layouts; errors go through the return code
  * and, for the CryptoAPI calls, through errno (Mono's Marshal.GetLastWin32Error).
  */
@@ -411,8 +412,12 @@ LONG SCardControl(HANDLE_T card, DWORD controlCode, const unsigned char *in, DWO
         return SCARD_S_SUCCESS;
     }
     case FEATURE_GET_KEY: {
+        /* wWaitTime, bMode, bPosX, bPosY */
         unsigned char keys[256];
         char path[1024];
+        snprintf(path, sizeof path, "%s/%s/cursor", root(), reader);
+        FILE *cursor = inLength >= 5 ? fopen(path, "wb") : NULL;
+        if (cursor) { fprintf(cursor, "%u %u", in[4], in[3]); fclose(cursor); }
         int n = read_file(reader, "keys", keys, sizeof keys);
         if (n <= 0 || outLength < 1) return SCARD_S_SUCCESS; /* no key pressed in time */
         out[0] = keys[0];

@@ -272,8 +272,13 @@ namespace Welteria.Client
                 {
                     string userResponseTimeoutKeyValue = this.Settings["ehealth.welteria.cryptoController.userResponseTimeout"].Value;
 
-                    bool userResponseParsed = int.TryParse(userResponseTimeoutKeyValue, out _UserResponseTimeout);
-                    if (!userResponseParsed)
+                    int userResponseTimeout;
+                    bool userResponseParsed = int.TryParse(userResponseTimeoutKeyValue, out userResponseTimeout);
+                    if (userResponseParsed)
+                    {
+                        _UserResponseTimeout = userResponseTimeout;
+                    }
+                    else
                     {
                         WriteToEventLog(EventLogEntryType.Error,
                                         "Cannot convert a value \"{0}\" specified in the configuration file for the key \"{1}\" to integer (as seconds). This configuration key has been ignored. Configuration file \"{2}\".\n\nCryptoController will use default timeout for user response {3} seconds.",
@@ -1329,14 +1334,15 @@ namespace Welteria.Client
             if (hProAuthCertificate.SubjectName != null && !string.IsNullOrEmpty(hProAuthCertificate.SubjectName.Name))
             {
                 // The subject is split on commas and equals signs, so an attribute value that
-                // contains either character is cut short.
+                // contains either character is cut short. Attribute names are trimmed of the space
+                // that follows each comma.
                 string[] splittedSubject = hProAuthCertificate.SubjectName.Name.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string oneProperty in splittedSubject)
                 {
                     string[] propAndValue = oneProperty.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
                     // The first SERIALNUMBER attribute found in the subject is used as the
                     // identifier.
-                    if (propAndValue != null && propAndValue.Length > 1 && propAndValue[0] == "SERIALNUMBER")
+                    if (propAndValue != null && propAndValue.Length > 1 && propAndValue[0].Trim() == "SERIALNUMBER")
                     {
                         //Attribute "SERIALNUMBER" (OID 2.5.4.5) holds the identifier of a certificate holder.
                         hprIdentifier = propAndValue[1];
@@ -1837,8 +1843,9 @@ namespace Welteria.Client
                             break;
                         case SubjectIdentifierType.SubjectKeyIdentifier:
                             // For a subject key identifier, the identifier value is compared with
-                            // the certificate's Subject string.
-                            found = ((string)recInfo.RecipientIdentifier.Value) == recipient.Subject;
+                            // the certificate's subject key identifier extension.
+                            X509SubjectKeyIdentifierExtension keyIdentifier = recipient.Extensions["2.5.29.14"] as X509SubjectKeyIdentifierExtension;
+                            found = keyIdentifier != null && string.Equals((string)recInfo.RecipientIdentifier.Value, keyIdentifier.SubjectKeyIdentifier, StringComparison.OrdinalIgnoreCase);
                             break;
                     }
 

@@ -90,11 +90,15 @@ namespace Welteria.Client
                 System.Collections.ICollection certificatesCollection = bounceCastleCertificates.GetMatches(requestSigner.SignerID);
                 Org.BouncyCastle.X509.X509Certificate signerCert = null;
                 System.Collections.IEnumerator currentCertEnum = certificatesCollection.GetEnumerator();
-                // Only the first certificate matching the signer ID is used; if none matches,
-                // signerCert stays null.
+                // Only the first certificate matching the signer ID is used; a signer that none
+                // matches is not verified.
                 if (currentCertEnum.MoveNext())
                 {
                     signerCert = (Org.BouncyCastle.X509.X509Certificate)(currentCertEnum.Current);
+                }
+                if (signerCert == null)
+                {
+                    continue;
                 }
                 // When verifySignatureOnly is false, a chain failure on any signer throws before
                 // its signature is even checked.

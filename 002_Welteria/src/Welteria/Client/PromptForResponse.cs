@@ -80,9 +80,10 @@ namespace Welteria.Client
             int selectPositionColOnDesktopDisplay = 0;
 
             // Puts the key-entry cursor just after the last text. Example: on a 16-column display
-            // a last line of 15 characters puts it at column 15 of that row.
+            // a last line of 15 characters puts it at column 15 of that row, and a last line of 16
+            // at column 0 of the next row.
             if ((challendgeToDisplay.Length < imaginaryDisplayY + 1)
-             && ((challendgeToDisplay[challendgeToDisplay.Length - 1].Length - 1 == imaginaryDisplayX)))
+             && ((challendgeToDisplay[challendgeToDisplay.Length - 1].Length == imaginaryDisplayX)))
             {
                 // Zero-based, so this is the row after the last line of text.
                 selectPositionRowOnDesktopDisplay = (challendgeToDisplay.Length - 1) + 1; //Zero based offset.

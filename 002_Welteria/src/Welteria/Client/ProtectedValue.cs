@@ -50,8 +50,8 @@ namespace Welteria.Client
         }
 
         /// <summary>
-        /// Takes ownership of the given array; the caller's array is padded into a new one and then
-        /// encrypted, so later changes to it do not reach this instance.
+        /// Takes ownership of the given array; the caller's array is padded into a new one, which is
+        /// then encrypted, and wiped.
         /// </summary>
         internal ProtectedValue(byte[] value)
         {
@@ -96,8 +96,11 @@ namespace Welteria.Client
                 {
                     Unprotect(_protectedValue);
                     // Decryption is done in place first, then the marker is searched to drop the
-                    // padding.
-                    _protectedValue = UnwrapData(_protectedValue);
+                    // padding, and the padded plaintext is wiped.
+                    byte[] wrappedValue = _protectedValue;
+                    _protectedValue = UnwrapData(wrappedValue);
+                    if (wrappedValue != _protectedValue)
+                        Wipe(wrappedValue);
                     _isProtected = false;
                 }
             }
@@ -112,8 +115,10 @@ namespace Welteria.Client
                 lock (_Lock)
                 {
                     // ProtectedMemory needs a length that is a multiple of 16, hence the padding
-                    // before encryption.
-                    _protectedValue = WrapData(_protectedValue);
+                    // before encryption; the unpadded plaintext is wiped.
+                    byte[] plainValue = _protectedValue;
+                    _protectedValue = WrapData(plainValue);
+                    Wipe(plainValue);
                     Protect(_protectedValue);
                     _isProtected = true;
                 }
@@ -162,10 +167,10 @@ namespace Welteria.Client
             // need 16, giving one block; 15 bytes need 17, giving two blocks of 32.
             numOfBlocks = (data.Length + 2) % blockSize > 0 ? ((data.Length + 2) / blockSize) + 1: (data.Length + 2) / blockSize;
 			byte[] padding = new byte[numOfBlocks * blockSize];
-            RandomNumberGenerator rng = new RNGCryptoServiceProvider();
-            // The tail after the marker is random, so equal values do not give equal padded
-            // buffers.
-            rng.GetBytes(padding);
+            // The tail after the marker is random and holds no zero, so equal values do not give
+            // equal padded buffers and the marker is the last pair of zeros.
+            using (RandomNumberGenerator rng = new RNGCryptoServiceProvider())
+                rng.GetNonZeroBytes(padding);
             Array.Copy(data, 0, padding, 0, data.Length);
             padding[data.Length] = _StartMark;
             padding[data.Length + 1] = _StartMark;
@@ -174,15 +179,15 @@ namespace Welteria.Client
         }
 
         /// <summary>
-        /// Data is everything before the first pair of zero bytes; a value whose own bytes contain
-        /// two zeros in a row comes back truncated there.
+        /// Data is everything before the last pair of zero bytes, the marker, since the random tail
+        /// after it holds no zero.
         /// </summary>
         private static byte[] UnwrapData(byte[] wrappedData)
         {
             byte[] unwrapedData = null;
             int arrayStart = 0;
             int actualDataLenght = -1;
-            for (int idx = 0; idx < wrappedData.Length; idx++)
+            for (int idx = wrappedData.Length - 1; idx >= 0; idx--)
             {
                 if (idx < wrappedData.Length - 1)
                 {
@@ -244,8 +249,8 @@ namespace Welteria.Client
                 return;
             }
             // Overwrites with random bytes rather than zeros; the array reference itself is kept.
-            var rng = new RNGCryptoServiceProvider();
-            rng.GetBytes(data);
+            using (var rng = new RNGCryptoServiceProvider())
+                rng.GetBytes(data);
         }
     }
 }

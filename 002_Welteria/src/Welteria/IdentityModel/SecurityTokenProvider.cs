@@ -246,9 +246,15 @@ namespace Welteria.IdentityModel
             IssuedSecurityTokenClientCredentials credentials = channelFactory.Endpoint.Behaviors.Find<IssuedSecurityTokenClientCredentials>();
             if (credentials != null)
             {
-                // The token is set on the factory's shared credentials, so it applies to every
-                // channel created from this factory afterwards.
-                credentials.IssuedClientSecurityToken = token;
+                // The token is set on the factory's shared credentials, which a channel reads when
+                // it opens, so the channel is opened here, one caller at a time, with this token.
+                lock (credentials)
+                {
+                    credentials.IssuedClientSecurityToken = token;
+                    T channel = channelFactory.CreateChannel();
+                    ((ICommunicationObject)channel).Open();
+                    return channel;
+                }
             }
             return (channelFactory.CreateChannel());
         }

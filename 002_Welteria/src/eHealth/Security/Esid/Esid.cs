@@ -188,14 +188,13 @@ namespace eHealth.Security.Esid
             cms.Decode(esidRawData);
             try
             { 
-                cms.CheckSignature(false); //verify without verifying certificate chain
+                cms.CheckSignature(false); //verify with the certificate chain
                 signatureStatus = EsidSignatureStatus.OK;
             }
             catch (CryptographicException err)
             {
-                // Only the two known HRESULTs become a status. Any other code is rethrown wrapped,
-                // and the bare catch below does not intercept an exception thrown from this catch
-                // block.
+                // The two known HRESULTs become a status. Any other code, such as an untrusted or
+                // expired signer, leaves the outcome to the signature-only pass.
                 switch (Marshal.GetHRForException(err))
                 {
                     case CRYPT_ERROR_BAD_SIGNATURE:
@@ -205,7 +204,8 @@ namespace eHealth.Security.Esid
                         signatureStatus = EsidSignatureStatus.UnableToVerifySigner;
                          break;
                     default:
-                         throw new CryptographicException(string.Format("Unable to verify ESID signature. {1} [HResult:{0}]", Marshal.GetHRForException(err), err.Message), err);
+                         signatureStatus = EsidSignatureStatus.NotVerified;
+                         break;
                 }
             }
             catch
@@ -220,7 +220,7 @@ namespace eHealth.Security.Esid
                 {
                     // Reached on any status other than OK, including InvalidSignature. Success
                     // here means the data is intact but the signer could not be validated.
-                    cms.CheckSignature(true);// verify chain
+                    cms.CheckSignature(true);// verify the signature only
                     signatureStatus = EsidSignatureStatus.UnableToVerifySigner;
                 }
                 catch (CryptographicException err)

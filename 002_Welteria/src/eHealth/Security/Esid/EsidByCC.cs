@@ -66,7 +66,7 @@ namespace eHealth.Security.Esid
                 string oid_signingTime = PkcsObjectIdentifiers.Pkcs9AtSigningTime.Id;
                 // InvariantCulture keeps the digits ASCII and the calendar Gregorian whatever the
                 // user's locale is.
-                string signingTime = DateTime.Now.ToString(SigningTimeFormat, CultureInfo.InvariantCulture) + "Z";
+                string signingTime = DateTime.UtcNow.ToString(SigningTimeFormat, CultureInfo.InvariantCulture) + "Z";
                 List<Welteria.Client.SignedAttribute> signedAttr = new List<Welteria.Client.SignedAttribute>();
                 signedAttr.Add(new Welteria.Client.SignedAttribute(oid_signingTime, signingTime));
 
@@ -90,7 +90,7 @@ namespace eHealth.Security.Esid
             signatureStatus = EsidSignatureStatus.NotVerified;
             try
             {
-                Welteria.Client.Helper.VerifySignatureUsingBC(esidRawData, false); //first verify without verifying signer certificate
+                Welteria.Client.Helper.VerifySignatureUsingBC(esidRawData, false); //first verify with the signer certificate
                 signatureStatus = EsidSignatureStatus.OK;
             }
             catch (System.Security.Cryptography.CryptographicException err)
@@ -118,7 +118,7 @@ namespace eHealth.Security.Esid
             {
                 try
                 {
-                    Welteria.Client.Helper.VerifySignatureUsingBC(esidRawData, true);// verify signer certificate
+                    Welteria.Client.Helper.VerifySignatureUsingBC(esidRawData, true);// verify the signature only
                     signatureStatus = EsidSignatureStatus.UnableToVerifySigner;
                 }
                 catch

@@ -110,7 +110,7 @@ namespace PelreTia.Security.SmartCards
                     // The first ListCards call only asks for the needed length in characters; the
                     // second call fills a string of exactly that size.
                     var size = GetCardListBufferSize(ptrAtr);
-                    var csNames = new string('\0', size);
+                    var csNames = new char[size];
 
                     resultCode = (WinApiResultCodes)WinscardUnsafeMethods.ListCards(Manager.CurrentContext, ptrAtr, null, 0, csNames, ref size);
 
@@ -119,7 +119,7 @@ namespace PelreTia.Security.SmartCards
                     {
                         // The result is a multi-string: names are separated by NUL and end with a
                         // double NUL, so empty entries are dropped.
-                        Names = csNames.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+                        Names = new string(csNames).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
                     }
                     Marshal.FreeHGlobal(ptrAtr);
                 }

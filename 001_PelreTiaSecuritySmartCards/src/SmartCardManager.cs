@@ -404,7 +404,7 @@ namespace PelreTia.Security.SmartCards
             int bufSize = this.GetReaderListBufferSize(context);
             // GetReaderListBufferSize lets the no-readers and service-stopped codes through. This
             // second call is where they become an empty array or ServiceStoppedException.
-            string readerNames = new string('\0', bufSize);
+            char[] readerNames = new char[bufSize];
 
             //Get available reader names
             result = (WinApiResultCodes)WinscardUnsafeMethods.ListReaders(context, null, readerNames, ref bufSize);
@@ -423,7 +423,7 @@ namespace PelreTia.Security.SmartCards
             // The names arrive as one multi-string: each name ends in '\0' and the list ends in an
             // extra '\0'. For example, "A\0B\0\0" splits to { "A", "B" }, and RemoveEmptyEntries
             // drops the terminators and any unused padding.
-            return readerNames.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+            return new string(readerNames).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         /// <summary>
@@ -898,15 +898,15 @@ namespace PelreTia.Security.SmartCards
             long result = WinscardUnsafeMethods.SCardGetCardTypeProviderName(this._CurrentContext, cardName, AssociatedProvider.CryptographicServiceProvider, null, ref bufSize);
             if (result != 0)
                 return null;
-            providerName = new string('\0', (int)bufSize);
+            char[] providerNameBuffer = new char[bufSize];
 
-            result = WinscardUnsafeMethods.SCardGetCardTypeProviderName(this._CurrentContext, cardName, AssociatedProvider.CryptographicServiceProvider, providerName, ref bufSize);
+            result = WinscardUnsafeMethods.SCardGetCardTypeProviderName(this._CurrentContext, cardName, AssociatedProvider.CryptographicServiceProvider, providerNameBuffer, ref bufSize);
 
             if (result != 0)
                 return null;
 
             // Drops the terminating null character and any unused part of the buffer.
-            providerName = providerName.TrimEnd(new char[] { '\0' }); //Delete unused buffer
+            providerName = new string(providerNameBuffer).TrimEnd(new char[] { '\0' }); //Delete unused buffer
 
             return providerName;
         }

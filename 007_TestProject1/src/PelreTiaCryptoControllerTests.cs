@@ -100,9 +100,9 @@ namespace TestProject1
         [TestMethod]
         public void TokenRelationshipToCardEndsWhenCardIsTakenOut()
         {
-            var controller = Activated();
             var token = Token();
-            WelteriaClientTests.AssertTokenRelationshipEndsWhenCardIsTakenOut(controller, token, () => controller.IsTokenRelationshipToSmartCardValid(token));
+            // Checked on a new activation each time, as COM+ deactivates the controller after a call.
+            WelteriaClientTests.AssertTokenRelationshipEndsWhenCardIsTakenOut(Activated(), token, () => Activated().IsTokenRelationshipToSmartCardValid(token));
         }
 
         [TestMethod]

@@ -73,11 +73,18 @@ namespace PelreTia.Ehealth.CryptoController
         
         private Uri _PatientPresenceConfirmationServiceAddress;
 
-        private SmartcardReaderStateChangeHandler _SmartcardReaderStateChangedHandler;
+        /// <summary>
+        /// One handler for every instance, since it keeps only the shared list below up to date.
+        /// </summary>
+        private static readonly SmartcardReaderStateChangeHandler _SmartcardReaderStateChangedHandler = new SmartcardReaderStateChangeHandler(SCManager_ReaderStateChanged);
 
         private CertificateStoreType _CertificateStoreType = CertificateStoreType.SmartCard;
 
-        private Dictionary<string, List<string>> _SmartCardBasedIssuedTokensList = new Dictionary<string, List<string>>();
+        /// <summary>
+        /// Shared by all instances, since COM+ deactivates an instance after each call and the
+        /// token is checked on a later one.
+        /// </summary>
+        private static Dictionary<string, List<string>> _SmartCardBasedIssuedTokensList = new Dictionary<string, List<string>>();
         
         #endregion
 
@@ -152,7 +159,8 @@ namespace PelreTia.Ehealth.CryptoController
 
                 SCManager = SmartCardManager.GetManager();
 
-                _SmartcardReaderStateChangedHandler = new SmartcardReaderStateChangeHandler(SCManager_ReaderStateChanged);
+                // Each activation runs this; removing first keeps one subscription per manager.
+                SCManager.ReaderStateChanged -= _SmartcardReaderStateChangedHandler;
                 SCManager.ReaderStateChanged += _SmartcardReaderStateChangedHandler;                
             }
             catch(System.IO.FileNotFoundException fnfex)
@@ -370,9 +378,8 @@ namespace PelreTia.Ehealth.CryptoController
             }
             catch (SecurityNegotiationException secNegEx)
             {
-                // Only negotiation failures caused by a WebException are translated; any other
-                // SecurityNegotiationException leaves this catch and the method then returns a
-                // null result.
+                // Only negotiation failures caused by a WebException get their own message; any
+                // other SecurityNegotiationException is wrapped unchanged.
                 if (secNegEx.InnerException != null && secNegEx.InnerException is System.Net.WebException)
                 {
                     string errMessage = secNegEx.Message;
@@ -393,7 +400,8 @@ namespace PelreTia.Ehealth.CryptoController
 
                     throw new RequestedOperationFailedException(errMessage, secNegEx);
                 }
-                
+
+                throw new RequestedOperationFailedException(secNegEx);
             }
             catch (Exception ex)
             {
@@ -694,7 +702,7 @@ namespace PelreTia.Ehealth.CryptoController
                 throw new ArgumentException("Specified security token has not been obtained by CryptoController.");
 
             var t = token as WelteriaAuthenticationToken;
-            var scReader = t.AuthenticationCertificateDetails.SmartCardReader;
+            var scReader = t.AuthenticationCertificateDetails == null ? null : t.AuthenticationCertificateDetails.SmartCardReader;
 
             // A token whose certificate did not come from a card reader is always reported as
             // valid.
@@ -783,7 +791,7 @@ namespace PelreTia.Ehealth.CryptoController
         #endregion
         
 
-        private void SCManager_ReaderStateChanged(object sender, SmartCardReaderStateChangedEventArgs args)
+        private static void SCManager_ReaderStateChanged(object sender, SmartCardReaderStateChangedEventArgs args)
         {
             switch (args.State)
             {

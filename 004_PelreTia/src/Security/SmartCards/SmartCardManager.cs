@@ -69,11 +69,12 @@ namespace PelreTia.Security.SmartCards
         /// <param name="args"></param>
         protected virtual void OnReaderStateChange(SmartCardReaderStateChangedEventArgs args)
         {
-            // The handler is read twice, so a subscriber removed on another thread between the
-            // test and the call can leave a null delegate to invoke.
-            if (this.ReaderStateChanged != null)
+            // The handler is read once, so a subscriber removed on another thread cannot leave a
+            // null delegate to invoke.
+            SmartcardReaderStateChangeHandler handler = this.ReaderStateChanged;
+            if (handler != null)
             {
-                this.ReaderStateChanged(this, args);
+                handler(this, args);
             }
         }
 
@@ -244,7 +245,7 @@ namespace PelreTia.Security.SmartCards
             }
             else
             {
-                // The connection opened above is not closed on this path.
+                connection.Close();
                 return null;
             }
 
@@ -253,12 +254,15 @@ namespace PelreTia.Security.SmartCards
             bufferSize = GetCardListBufferSize(bufferPtr);
             // Names come back as a null-separated list, so the string is filled with null
             // characters of the size reported by the first call.
-            string cardNames = new string('\0', bufferSize);
+            char[] cardNames = new char[bufferSize];
 
             this._LastResultCode = (WinApiResultCodes)WinscardUnsafeMethods.ListCards(this._CurrentContext, bufferPtr, null,  0, cardNames, ref bufferSize);
+            // The ATR buffer that the attribute call allocated is released with the resource
+            // manager.
+            WinscardUnsafeMethods.SCardFreeMemory(this._CurrentContext, bufferPtr);
             if (this._LastResultCode == WinApiResultCodes.SCARD_S_SUCCESS)
             {
-                string[] cardNamesArray = cardNames.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] cardNamesArray = new string(cardNames).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
                 smartcard = new SmartCard(atrValue, cardNamesArray, readerName, this);
             }
 
@@ -321,7 +325,7 @@ namespace PelreTia.Security.SmartCards
             int bufferLen = this.GetReaderListBufferSize();
             // The buffer size comes from a separate sizing call; if the reader list grows between
             // the two calls the listing call can fail.
-            string readerNames = new string('\0', bufferLen);
+            char[] readerNames = new char[bufferLen];
 
             // Ask for a list of readers
             this._LastResultCode = (WinApiResultCodes)WinscardUnsafeMethods.ListReaders(this._CurrentContext, null, readerNames, ref bufferLen);
@@ -341,7 +345,7 @@ namespace PelreTia.Security.SmartCards
             }
 
             // Split the null-separated reader names
-            return readerNames.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+            return new string(readerNames).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
         }
         
         /// <summary>
@@ -456,6 +460,8 @@ namespace PelreTia.Security.SmartCards
                     }
                     catch(Exception)
                     {   
+                        // A failed pass is retried after a pause rather than at once.
+                        System.Threading.Thread.Sleep(500);
                     }
                 }
             }
@@ -521,7 +527,7 @@ namespace PelreTia.Security.SmartCards
             uint atrBufferLen = 128;
 
             // Get reader status
-            this._LastResultCode = (WinApiResultCodes)WinscardUnsafeMethods.CardStatus(connectionHandle, readerName, ref readerLength, ref state, ref protocol, ref atrBuffer, ref atrBufferLen);
+            this._LastResultCode = (WinApiResultCodes)WinscardUnsafeMethods.CardStatus(connectionHandle, readerName.ToCharArray(), ref readerLength, ref state, ref protocol, atrBuffer, ref atrBufferLen);
 
             // The status code is not checked, so a failed call still returns "0".
             return state.ToString();
@@ -797,19 +803,23 @@ namespace PelreTia.Security.SmartCards
 
             // Get buffer size
             this._LastResultCode = (WinApiResultCodes)WinscardUnsafeMethods.SCardGetCardTypeProviderName(this._CurrentContext, cardName, AssociatedProvider.CryptographicServiceProvider, null, ref bufferSize);
+            if (this._LastResultCode != WinApiResultCodes.SCARD_S_SUCCESS)
+            {
+                return null;
+            }
 
-            // The first call only gets the size; the second fills the string, whose trailing nulls
+            // The first call only gets the size; the second fills the buffer, whose trailing nulls
             // are trimmed below.
-            cryptoServiceProvider = new string('\0', bufferSize);
+            char[] providerNameBuffer = new char[bufferSize];
 
             // As its null-terminated buffer, remove last one
-            this._LastResultCode = (WinApiResultCodes)WinscardUnsafeMethods.SCardGetCardTypeProviderName(this._CurrentContext, cardName, AssociatedProvider.CryptographicServiceProvider, cryptoServiceProvider, ref bufferSize);
+            this._LastResultCode = (WinApiResultCodes)WinscardUnsafeMethods.SCardGetCardTypeProviderName(this._CurrentContext, cardName, AssociatedProvider.CryptographicServiceProvider, providerNameBuffer, ref bufferSize);
             if (this._LastResultCode != WinApiResultCodes.SCARD_S_SUCCESS)
             {
                 return null;
             } 
             
-            cryptoServiceProvider = cryptoServiceProvider.TrimEnd(new char[] { '\0' });
+            cryptoServiceProvider = new string(providerNameBuffer).TrimEnd(new char[] { '\0' });
 
             return cryptoServiceProvider;
         }

@@ -39,14 +39,14 @@ namespace PelreTia.Security.SmartCards
         /// </summary>
         /// <param name="context">Context</param>
         /// <param name="groups">Null, as groups are deprecated. Array of reader names</param>
-        /// <param name="readers">A string to be filled with a sreader names</param>
-        /// <param name="size">Size of a readers string</param>
+        /// <param name="readers">A buffer to be filled with a sreader names</param>
+        /// <param name="size">Size of a readers buffer</param>
         /// <returns></returns>
         [DllImport("Winscard.dll", EntryPoint = "SCardListReaders", SetLastError = true, CharSet = CharSet.Unicode)]
         internal static extern uint ListReaders(
             SafeSmartcardContextHandle context,
             string groups,
-            string readers,
+            [Out] char[] readers,
             ref int size);
 
         /// <summary>
@@ -94,11 +94,11 @@ namespace PelreTia.Security.SmartCards
         [DllImport("Winscard.dll", EntryPoint = "SCardStatus", SetLastError = true, CharSet = CharSet.Unicode)]
         internal static extern int CardStatus(
             SafeSmartcardConnectionHandle smartcardConnection,
-            string readerName,
+            [Out] char[] readerName,
             ref uint readerNameLen,
             ref uint state,
             ref SmartCardProtocol protocol,
-            ref byte[] atrBuffer,
+            [Out] byte[] atrBuffer,
             ref uint atrBufferLen);
 
         /// <summary>
@@ -153,7 +153,7 @@ namespace PelreTia.Security.SmartCards
             SafeSmartcardContextHandle context,
             string cardName,
             AssociatedProvider providerId,
-            string providerName,
+            [Out] char[] providerName,
             ref int providerNameBufferLen);
 
         /// <summary>
@@ -172,7 +172,7 @@ namespace PelreTia.Security.SmartCards
             IntPtr cardAtr,
             string interfaces,
             int interfaceCount,
-            string cards,
+            [Out] char[] cards,
             ref int size);
         /// <summary>
         /// Sends a control code to a reader (SCardControl)

@@ -14,9 +14,9 @@ namespace Zenritro.HtmlValidator
         /// <summary>
         /// Only the first style block is read, and its content stops at the first '&lt;'.
         /// </summary>
-        private const string REGEX_EMBEDDED_CSS = "<style[^>]+>(?<embeddedCSS>[^<]+)</style>";
+        private const string REGEX_EMBEDDED_CSS = "<style[^>]*>(?<embeddedCSS>[^<]+)</style>";
         private const string REGEX_EMBEDDED_CSS_LIST = @"[^{]+{(?<def>[^}]+)}";
-        private const string REGEX_INLINE_CSS = "style=\"(?<def>[^\"]+)\"";
+        private const string REGEX_INLINE_CSS = "style=(\"(?<def>[^\"]+)\"|'(?<def>[^']+)'|(?<def>[^\\s\"'>]+))";
 
         private static readonly string[] ALLOWED_PROPERTIES = new string[]{ "display", "float", "background-color", "bottom", "box-sizing", "color", "height", "left", "max-height", "max-width", "overflow", "position", "right", "top", "vertical-align", "white-space", "width", "z-index", "border-collapse", "border-spacing", "border", "border-bottom", "border-color", "border-width", "border-bottom", "border-bottom-color", "border-bottom-style", "border-left", "border-left-color", "border-left-style", "border-right", "border-right-color", "border-right-style", "border-top", "border-top-color", "border-top-style", "font", "font-family", "font-size", "font-stretch", "font-style", "font-variant", "font-weight", "line-height", "list-style", "list-style-position", "list-style-type", "margin", "margin-bottom", "margin-left", "margin-right", "margin-top", "padding", "padding-bottom", "padding-left", "padding-right", "padding-top", "text-align", "text-indent", "text-justify", "text-decoration", "text-overflow", "fill", "stroke", "stroke-width" };
 
@@ -51,11 +51,11 @@ namespace Zenritro.HtmlValidator
         {
             bool isOK = true;
 
-            int hsIdx = html.IndexOf("<head>");
+            // The head tag may carry attributes.
+            int hsIdx = html.IndexOf("<head");
             int heIdx = html.IndexOf("</head>");
 
-            // A head at index 0 gives an empty string here, so its style block is not checked.
-            string head = hsIdx > 0 && heIdx > 0 ? html.Substring(hsIdx, heIdx - hsIdx) : string.Empty;
+            string head = hsIdx >= 0 && heIdx > 0 ? html.Substring(hsIdx, heIdx - hsIdx) : string.Empty;
 
             Regex regexEmbedded = new Regex(REGEX_EMBEDDED_CSS, RegexOptions.IgnoreCase | RegexOptions.Singleline);
             string embededCSS = regexEmbedded.Match(head).Groups["embeddedCSS"].Value;
@@ -84,7 +84,8 @@ namespace Zenritro.HtmlValidator
         {
             bool isOK = true;
 
-            int bsIdx = html.IndexOf("<body>");
+            // The body tag may carry attributes.
+            int bsIdx = html.IndexOf("<body");
             int beIdx = html.IndexOf("</body>");
 
             // Only the first body pair is searched; with no body, or a close tag before the open

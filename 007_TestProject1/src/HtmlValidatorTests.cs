@@ -46,6 +46,8 @@ namespace TestProject1
             StringAssert.Contains(Validate(Page("<p style=\"position: absolute; cursor: pointer\">x</p>"), false), "Style property 'position: absolute; cursor: pointer' not allowed");
             string head = "<head><title>t</title><style type=\"text/css\">p { cursor: pointer; }</style></head>";
             StringAssert.Contains(Validate(Page("<p>x</p>", head), false), "Style property ' cursor: pointer; ' not allowed");
+            StringAssert.Contains(Validate(Page("<p>x</p>", head.Replace(" type=\"text/css\"", "")), false), "Style property ' cursor: pointer; ' not allowed");
+            StringAssert.Contains(Validate(Page("<p style=\"cursor: pointer\">x</p>").Replace("<body>", "<body class=\"report\">"), false), "Style property 'cursor: pointer' not allowed");
         }
 
         [TestMethod]

@@ -26,6 +26,7 @@ namespace TestProject1
             string filename = @"..\\..\\..\\DajJRUZIdentifikator_Request.xml";
             StreamReader str = new StreamReader(filename);            
             string message = str.ReadToEnd();
+            str.Dispose();
             // Replace swaps every "%guid1" in the template for the same new GUID. "D" gives the
             // 36-character hyphenated form, e.g. 8-4-4-4-12 hex digits.
             message = message.Replace("%guid1", Guid.NewGuid().ToString("D"));
@@ -43,6 +44,7 @@ namespace TestProject1
             string filename = @"..\\..\\..\\DajLaboratornuZiadanku_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
+            str.Dispose();
             message = message.Replace("%guid1", Guid.NewGuid().ToString("D"));
             message = message.Replace("%guid2", Guid.NewGuid().ToString("D"));
 
@@ -57,6 +59,7 @@ namespace TestProject1
             string filename = @"..\\..\\..\\VyhladajLaboratorneZiadankyLaboratoria_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
+            str.Dispose();
             message = message.Replace("%guid1", Guid.NewGuid().ToString("D"));
             message = message.Replace("%guid2", Guid.NewGuid().ToString("D"));
 
@@ -69,6 +72,7 @@ namespace TestProject1
             string filename = @"..\\..\\..\\VyhladajLabVysetreniaPacienta_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
+            str.Dispose();
             message = message.Replace("%guid1", Guid.NewGuid().ToString("D"));
             message = message.Replace("%guid2", Guid.NewGuid().ToString("D"));
 
@@ -81,6 +85,7 @@ namespace TestProject1
             string filename = @"..\\..\\..\\VyhladajZaznamyOVysetreniach_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
+            str.Dispose();
             message = message.Replace("%guid1", Guid.NewGuid().ToString("D"));
             message = message.Replace("%guid2", Guid.NewGuid().ToString("D"));
 
@@ -93,6 +98,7 @@ namespace TestProject1
             string filename = @"..\\..\\..\\ZapisLaboratornyVysledok_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
+            str.Dispose();
             message = message.Replace("%guid1", Guid.NewGuid().ToString("D"));
             message = message.Replace("%guid2", Guid.NewGuid().ToString("D"));
 
@@ -107,6 +113,7 @@ namespace TestProject1
             string filename = @"..\\..\\..\\ZapisZaznamOVysetreni_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
+            str.Dispose();
             message = message.Replace("%guid1", Guid.NewGuid().ToString("D"));
             message = message.Replace("%guid2", Guid.NewGuid().ToString("D"));
 
@@ -119,6 +126,7 @@ namespace TestProject1
             string filename = @"..\\..\\..\\ZapisZiadanku_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
+            str.Dispose();
             message = message.Replace("%guid1", Guid.NewGuid().ToString("D"));
             message = message.Replace("%guid2", Guid.NewGuid().ToString("D"));
 

@@ -50,8 +50,8 @@ namespace Welteria.Client
         }
 
         /// <summary>
-        /// Takes ownership of the given array; the caller's array is padded into a new one, which is
-        /// then encrypted, and wiped.
+        /// Takes ownership of the given array; it is padded into a new one, which is then
+        /// encrypted, and the given array is wiped.
         /// </summary>
         internal ProtectedValue(byte[] value)
         {

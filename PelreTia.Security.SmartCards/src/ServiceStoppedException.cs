@@ -1,4 +1,5 @@
 using System;
+using PelreTia.Security.SmartCards.Internals;
 
 namespace PelreTia.Security.SmartCards
 {
@@ -9,7 +10,7 @@ namespace PelreTia.Security.SmartCards
         /// Fixed HResult lets callers tell this failure apart from other exceptions without
         /// checking the type.
         /// </summary>
-        const int ServiceStoppedExceptionHResult = unchecked((int)0xE8002008);
+        const int ServiceStoppedExceptionHResult = unchecked((int)Constants.InternalErrorCodes.SmartCardManagerServiceStopped);
 
         internal ServiceStoppedException() : this("Smart Card service is stoppped.")
         {

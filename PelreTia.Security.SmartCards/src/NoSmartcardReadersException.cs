@@ -1,4 +1,5 @@
 using System;
+using PelreTia.Security.SmartCards.Internals;
 
 namespace PelreTia.Security.SmartCards
 {
@@ -8,7 +9,7 @@ namespace PelreTia.Security.SmartCards
         /// <summary>
         /// Fixed HResult that callers can match on to detect that no readers exist.
         /// </summary>
-        const int NoSmartcardReadersExceptionHResult = unchecked((int)0xE8002004);
+        const int NoSmartcardReadersExceptionHResult = unchecked((int)Constants.InternalErrorCodes.NoSmartcardReaders);
 
         public NoSmartcardReadersException() : base("No smart card readers available.")
         {

@@ -1,4 +1,5 @@
 using System;
+using PelreTia.Security.SmartCards.Internals;
 
 namespace PelreTia.Security.SmartCards
 {
@@ -9,7 +10,7 @@ namespace PelreTia.Security.SmartCards
         /// Every constructor sets this HResult so callers can recognise the condition whatever the
         /// message is.
         /// </summary>
-        const int ServiceUnavailableExceptionHResult = unchecked((int)0xE8002006);
+        const int ServiceUnavailableExceptionHResult = unchecked((int)Constants.InternalErrorCodes.SmartCardManagerServiceUnavialable);
 
         /// <summary>
         /// The chained constructor already sets the HResult, so the assignment in this body repeats

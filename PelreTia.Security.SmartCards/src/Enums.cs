@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 
-using PelreTia.Security.SmartCards;
-
-// ReSharper disable once CheckNamespace
 namespace PelreTia.Security.SmartCards
 {
     /// <summary>

@@ -20,7 +20,7 @@ namespace PelreTia.Security.SmartCards
         /// </summary>
         static uint SCardAttrValue(uint attrClass, uint val)
         {
-            return (uint)((attrClass << 16) | (val));
+            return (attrClass << 16) | val;
         }
 
         public static uint VENDOR_NAME
@@ -323,9 +323,8 @@ namespace PelreTia.Security.SmartCards
         RSACryptoServiceProvider PrivateKey(UserKeySpecification keytype, string providerName, string containerName)
         {
 
-            // Provider type 1 is the RSA full provider type; UseExistingKey stops a new key pair
-            // from being created when none exists.
-            CspParameters cspParameters = new CspParameters( ) { KeyContainerName = containerName, ProviderName = providerName, ProviderType = 1, Flags = CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseExistingKey, KeyNumber = (int)keytype };
+            // UseExistingKey stops a new key pair from being created when none exists.
+            CspParameters cspParameters = new CspParameters( ) { KeyContainerName = containerName, ProviderName = providerName, ProviderType = (int)CryptoProviderType.RsaFull, Flags = CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseExistingKey, KeyNumber = (int)keytype };
             var rsaCryptoServiceProvider = new RSACryptoServiceProvider(cspParameters);
             return rsaCryptoServiceProvider;
         }

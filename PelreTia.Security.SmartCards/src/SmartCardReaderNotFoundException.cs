@@ -1,11 +1,12 @@
 using System;
+using PelreTia.Security.SmartCards.Internals;
 
 namespace PelreTia.Security.SmartCards
 {
     [Serializable]
     public sealed class SmartCardReaderNotFoundException : Exception
     {
-        const int SmartcardReaderNotFoundExceptionHResult = unchecked((int)0xE8002005);
+        const int SmartcardReaderNotFoundExceptionHResult = unchecked((int)Constants.InternalErrorCodes.SmartcardReaderNotFound);
 
         internal SmartCardReaderNotFoundException() : base("Smart card reader not found.")
         {

@@ -24,7 +24,7 @@ namespace Welteria.Services.Contracts
         BirthNumber = 0x2,
 
         /// <summary>
-        /// This patient's identifier as found in the DS Jrouz
+        /// This patient's identifier as found in the DS JRUZ
         /// </summary>
         JruzIdentifier = 0x4,
 
@@ -34,7 +34,7 @@ namespace Welteria.Services.Contracts
         PersonComputerNumber = 0x8,
 
         /// <summary>
-        /// a GUUID generated once and associated with this patient,
+        /// a GUID generated once and associated with this patient,
         /// has no meaning
         /// </summary>
         PersonMeaninglessIdentifier = 0x10

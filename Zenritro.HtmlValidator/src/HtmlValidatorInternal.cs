@@ -112,7 +112,7 @@ namespace Zenritro.HtmlValidator
                 var xmlRs = new XmlReaderSettings();
                 xmlRs.Schemas.Add(sc);
                 xmlRs.ValidationType = ValidationType.Schema;
-                xmlRs.ValidationFlags = System.Xml.Schema.XmlSchemaValidationFlags.ReportValidationWarnings;
+                xmlRs.ValidationFlags = XmlSchemaValidationFlags.ReportValidationWarnings;
 
                 // The reader has no validation event handler, so the first schema error throws and
                 // ends the read; later errors are not reported.
@@ -129,7 +129,7 @@ namespace Zenritro.HtmlValidator
                         }
                     }
                 }
-                catch (System.Xml.Schema.XmlSchemaValidationException ex)
+                catch (XmlSchemaValidationException ex)
                 {
                     isOK = false;
                     sb.AppendLine(ex.Message);

@@ -11,7 +11,7 @@ namespace eHealth.DLL
 {
     public class eHealthDLL
     {
-        private static string _httpEhBts02TstEsbSyncserviceextSyncserviceExtSvc =
+        private static string _syncServiceAddress =
             "http://sync-host.test-env.example/esb.syncserviceext/syncservice.svc";
 
         private static string _prefixIDZdravZaznamu = "TEST1";
@@ -24,12 +24,9 @@ namespace eHealth.DLL
         private static eHtalkMessage PrepareEHtalkMessage(XmlNodeReader inputXml)
         {
             var serializer = new XmlSerializer(typeof (eHtalkMessage));
-            var eHtalkMessageClass = new eHtalkMessage();
 
-            // The new instance created above is replaced here. Malformed or wrongly rooted XML
-            // throws InvalidOperationException.
-            eHtalkMessageClass = (eHtalkMessage) serializer.Deserialize(inputXml);
-            return eHtalkMessageClass;
+            // Malformed or wrongly rooted XML throws InvalidOperationException.
+            return (eHtalkMessage) serializer.Deserialize(inputXml);
         }
 
         //Generovanie ID zaznamu, ak generujeme novy zaznam. Musi to obsahovat prefix. Bez prefixu je toto id  nevalidne
@@ -57,7 +54,7 @@ namespace eHealth.DLL
             checkSum =
                 Convert.ToInt32(
                     pomocnaPremennaNaCheckSum.Substring(pomocnaPremennaNaCheckSum.Length - 1, 1));
-            return _prefixIDZdravZaznamu + timestampId + Convert.ToString(checkSum); ;
+            return _prefixIDZdravZaznamu + timestampId + Convert.ToString(checkSum);
            
         }
 
@@ -79,13 +76,13 @@ namespace eHealth.DLL
             binding.Security.Message.NegotiateServiceCredential = true;
             var reg = new System.Text.RegularExpressions.Regex(@"http://([\w\d-_]+).");
             string ehService =
-                reg.Match(new Uri(_httpEhBts02TstEsbSyncserviceextSyncserviceExtSvc).AbsoluteUri).Groups[1].Captures[0].
+                reg.Match(new Uri(_syncServiceAddress).AbsoluteUri).Groups[1].Captures[0].
                     Value;
 
             var factory = new ChannelFactory<IeHealthSyncService>(binding,
                                                                   new EndpointAddress(
                                                                       new Uri(
-                                                                          _httpEhBts02TstEsbSyncserviceextSyncserviceExtSvc
+                                                                          _syncServiceAddress
                                                                           ),
                                                                       new DnsEndpointIdentity(ehService)));
             // Turn off InteractiveSupport
@@ -136,7 +133,7 @@ namespace eHealth.DLL
             // The channel carries the same issued token that was used to create the seid, so both
             // come from one health-professional identity.
             IeHealthSyncService proxy =
-                PelreTia.Ehealth.CryptoController.IdentityModel.IdentityModelExtensions.CreateChannelWithIssuedToken
+                IdentityModelExtensions.CreateChannelWithIssuedToken
                     <IeHealthSyncService>(factory, issuedTokenHealthProfessional);
             var fm = proxy.GetData(finalMessage);
 
@@ -314,7 +311,7 @@ namespace eHealth.DLL
         public string extension { get; set; }
 
         public string rootOID { get; set; }
-        }
+    }
 
     [Serializable, XmlType(AnonymousType = true, Namespace = "http://eHealth.gov.sk/Common/v1")]
     public class UserContextSpecialization

@@ -21,9 +21,8 @@ namespace TestProject1
         [TestMethod]
         public void DajRUZidentifikator_TEST()
         {
-            // In a verbatim string each "\\" stays as two backslashes. Windows treats a doubled
-            // separator as one, so this climbs three folders from the working directory.
-            string filename = @"..\\..\\..\\DajJRUZIdentifikator_Request.xml";
+            // The templates lie three folders above the test assembly, beside the project.
+            string filename = @"..\..\..\DajJRUZIdentifikator_Request.xml";
             StreamReader str = new StreamReader(filename);            
             string message = str.ReadToEnd();
             str.Dispose();
@@ -41,7 +40,7 @@ namespace TestProject1
         [TestMethod]
         public void DajLaboratornuZiadanku_TEST()
         {
-            string filename = @"..\\..\\..\\DajLaboratornuZiadanku_Request.xml";
+            string filename = @"..\..\..\DajLaboratornuZiadanku_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
             str.Dispose();
@@ -56,7 +55,7 @@ namespace TestProject1
         [TestMethod]
         public void VyhladajLaboratorneZiadankyLaboratoria_TEST()
         {
-            string filename = @"..\\..\\..\\VyhladajLaboratorneZiadankyLaboratoria_Request.xml";
+            string filename = @"..\..\..\VyhladajLaboratorneZiadankyLaboratoria_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
             str.Dispose();
@@ -69,7 +68,7 @@ namespace TestProject1
         [TestMethod]
         public void VyhladajLabVysetreniaPacienta_TEST()
         {
-            string filename = @"..\\..\\..\\VyhladajLabVysetreniaPacienta_Request.xml";
+            string filename = @"..\..\..\VyhladajLabVysetreniaPacienta_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
             str.Dispose();
@@ -82,7 +81,7 @@ namespace TestProject1
         [TestMethod]
         public void VyhladajZaznamyOVysetreniach_TEST()
         {
-            string filename = @"..\\..\\..\\VyhladajZaznamyOVysetreniach_Request.xml";
+            string filename = @"..\..\..\VyhladajZaznamyOVysetreniach_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
             str.Dispose();
@@ -95,7 +94,7 @@ namespace TestProject1
         [TestMethod]
         public void ZapisLaboratornyVysledok_TEST()
         {
-            string filename = @"..\\..\\..\\ZapisLaboratornyVysledok_Request.xml";
+            string filename = @"..\..\..\ZapisLaboratornyVysledok_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
             str.Dispose();
@@ -110,7 +109,7 @@ namespace TestProject1
         [TestMethod]
         public void ZapisZaznamOVysetreni_TEST()
         {
-            string filename = @"..\\..\\..\\ZapisZaznamOVysetreni_Request.xml";
+            string filename = @"..\..\..\ZapisZaznamOVysetreni_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
             str.Dispose();
@@ -123,7 +122,7 @@ namespace TestProject1
         [TestMethod]
         public void ZapisZiadanku_TEST()
         {
-            string filename = @"..\\..\\..\\ZapisZiadanku_Request.xml";
+            string filename = @"..\..\..\ZapisZiadanku_Request.xml";
             StreamReader str = new StreamReader(filename);
             string message = str.ReadToEnd();
             str.Dispose();

@@ -64,8 +64,8 @@ namespace Welteria.IdentityModel
             // and a fresh copy replaces the reply at the end. A reply larger than the buffer limit
             // makes this call throw.
             MessageBuffer mb = reply.CreateBufferedCopy(13000);
-            Message reply1 = mb.CreateMessage();
-            XmlDictionaryReader dr = reply1.GetReaderAtBodyContents();
+            Message replyCopy = mb.CreateMessage();
+            XmlDictionaryReader dr = replyCopy.GetReaderAtBodyContents();
             System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
             XmlWriter writer = XmlWriter.Create(stringBuilder);
             writer.WriteNode(dr, true);
@@ -116,7 +116,7 @@ namespace Welteria.IdentityModel
 
         public InternalSecurityTokenManager(IssuedSecurityTokenClientCredentials credentials) : base(credentials)
         {
-            this._SecurityTokenClientCredentials = credentials as IssuedSecurityTokenClientCredentials;
+            this._SecurityTokenClientCredentials = credentials;
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace Welteria.IdentityModel
                     return channel;
                 }
             }
-            return (channelFactory.CreateChannel());
+            return channelFactory.CreateChannel();
         }
         /// <summary>
         /// Verify ChannelFactory configuration.
@@ -298,7 +298,7 @@ namespace Welteria.IdentityModel
             // GetToken sends the issuer request. The inspector values are read only after it, so
             // they come from this reply.
             System.IdentityModel.Tokens.SecurityToken issToken = provider.GetToken(timeout);
-            WelteriaAuthenticationToken iavToken = null;
+            WelteriaAuthenticationToken authenticationToken = null;
 
             // Stays empty when no inspector behavior is attached, so a token without a SAML
             // binding can still be built.
@@ -343,9 +343,9 @@ namespace Welteria.IdentityModel
 
             // certInfo stays null when the issuer channel had no client certificate. The cast
             // throws if the issued token is not a GenericXmlSecurityToken.
-            iavToken = new WelteriaAuthenticationToken((GenericXmlSecurityToken)issToken, certInfo,
+            authenticationToken = new WelteriaAuthenticationToken((GenericXmlSecurityToken)issToken, certInfo,
                         lastSamlAssertionId, lastResponseSecurityTokenResponse);
-            return iavToken;
+            return authenticationToken;
         }
     }
 }

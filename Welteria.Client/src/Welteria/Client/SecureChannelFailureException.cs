@@ -13,7 +13,7 @@ namespace Welteria.Client
         /// Fixed HResult distinguishing a secure channel failure from the other client exceptions
         /// in this family.
         /// </summary>
-        private const int SecureChannelFailureExceptionHResult = -402600953;
+        private const int SecureChannelFailureExceptionHResult = unchecked((int)Constants.InternalErrorCodes.SecureChannelFailure);
 
         /// <summary>
         /// Deserialization constructor; the HResult is restored from serialized data.

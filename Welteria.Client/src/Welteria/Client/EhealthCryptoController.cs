@@ -137,7 +137,7 @@ namespace Welteria.Client
                 {
                     // The base URI is read lazily on first access and then shared with
                     // AuthenticationServerPort.
-                    string baseUri = Settings["ehealth.welteria.cryptoController.WelteriaStsServiceBaseUri"].Value;
+                    string baseUri = Settings[Constants.ConfigKeys.WelteriaAuthServiceUri].Value;
                     _WelteriaAuthenticationServiceBaseUri = new Uri(baseUri);
                 }
                 return _WelteriaAuthenticationServiceBaseUri.DnsSafeHost;
@@ -154,7 +154,7 @@ namespace Welteria.Client
             {
                 if (_WelteriaAuthenticationServiceBaseUri == null)
                 {
-                    string baseUri = Settings["ehealth.welteria.cryptoController.WelteriaStsServiceBaseUri"].Value;
+                    string baseUri = Settings[Constants.ConfigKeys.WelteriaAuthServiceUri].Value;
                     _WelteriaAuthenticationServiceBaseUri = new Uri(baseUri);
                 }
                 return _WelteriaAuthenticationServiceBaseUri.Port;
@@ -223,16 +223,16 @@ namespace Welteria.Client
             try
             {
                 //Create an EventLogSource without having to specify a EventLog object.
-                if (EventLog.SourceExists("EhealthCryptoController") == false)
+                if (EventLog.SourceExists(Constants.EventSourceName) == false)
                 {
-                    EventLog.CreateEventSource("EhealthCryptoController", "Application");
+                    EventLog.CreateEventSource(Constants.EventSourceName, Constants.EventLogName);
                 }
             }
             catch (System.Security.SecurityException ex)
             {
                 throw new InvalidOperationException(
                     string.Format("EventLog source \"{0}\" does not exists and cannot be created due to following security exception: {1}.",
-                        "EhealthCryptoController", ex.Message),
+                        Constants.EventSourceName, ex.Message),
                     ex);
             }
 
@@ -244,10 +244,10 @@ namespace Welteria.Client
 
                 #region Security token service (Welteria)
 
-                if (Settings.AllKeys.Contains("ehealth.welteria.cryptoController.WelteriaStsServiceBaseUri"))
+                if (Settings.AllKeys.Contains(Constants.ConfigKeys.WelteriaAuthServiceUri))
                 {
                     //A base URI of NZIS security token service that is responsible for the user authentication and returns user roles. 
-                    string welteriaStsServiceBaseUri = Settings["ehealth.welteria.cryptoController.WelteriaStsServiceBaseUri"].Value;
+                    string welteriaStsServiceBaseUri = Settings[Constants.ConfigKeys.WelteriaAuthServiceUri].Value;
                     StsClient = new SecurityTokenServiceClient(welteriaStsServiceBaseUri);
                 }
 
@@ -255,22 +255,22 @@ namespace Welteria.Client
 
                 #region Distribution service
 
-                if (this.Settings.AllKeys.Contains("ehealth.welteria.cryptoController.nzisServicesCertificatesFile"))
+                if (this.Settings.AllKeys.Contains(Constants.ConfigKeys.NcziServicesCertificatesCacheFile))
                 {
-                    var distributionServiceFile = this.Settings["ehealth.welteria.cryptoController.nzisServicesCertificatesFile"].Value;
+                    var distributionServiceFile = this.Settings[Constants.ConfigKeys.NcziServicesCertificatesCacheFile].Value;
                     this.CertificatesDistributionService = new DistributionServiceClient(distributionServiceFile);
                 }
                 else throw new ConfigurationException(
                     string.Format("Current configuration file does not contain the key \"{0}\".",
-                                  "ehealth.welteria.cryptoController.nzisServicesCertificatesFile"));
+                                  Constants.ConfigKeys.NcziServicesCertificatesCacheFile));
 
                 #endregion //Distribution service
 
                 #region User response timeout handling
 
-                if (this.Settings.AllKeys.Contains("ehealth.welteria.cryptoController.userResponseTimeout"))
+                if (this.Settings.AllKeys.Contains(Constants.ConfigKeys.UserResponseTimeout))
                 {
-                    string userResponseTimeoutKeyValue = this.Settings["ehealth.welteria.cryptoController.userResponseTimeout"].Value;
+                    string userResponseTimeoutKeyValue = this.Settings[Constants.ConfigKeys.UserResponseTimeout].Value;
 
                     int userResponseTimeout;
                     bool userResponseParsed = int.TryParse(userResponseTimeoutKeyValue, out userResponseTimeout);
@@ -282,7 +282,7 @@ namespace Welteria.Client
                     {
                         WriteToEventLog(EventLogEntryType.Error,
                                         "Cannot convert a value \"{0}\" specified in the configuration file for the key \"{1}\" to integer (as seconds). This configuration key has been ignored. Configuration file \"{2}\".\n\nCryptoController will use default timeout for user response {3} seconds.",
-                                        userResponseTimeoutKeyValue, "ehealth.welteria.cryptoController.userResponseTimeout",
+                                        userResponseTimeoutKeyValue, Constants.ConfigKeys.UserResponseTimeout,
                                         Configuration.FilePath, _UserResponseTimeout);
                         this._CertificateStoreType = CertificateStoreType.SmartCard;
                     }
@@ -292,17 +292,17 @@ namespace Welteria.Client
 
                 #region Certificate store type handling
 
-                if (this.Settings.AllKeys.Contains("ehealth.welteria.cryptoController.useCertificatesFromUserStore"))
+                if (this.Settings.AllKeys.Contains(Constants.ConfigKeys.UseCertificatesFromUserStore))
                 {
                     bool useUserStore = false;
                     string useUserStoreKeyValue =
-                        this.Settings["ehealth.welteria.cryptoController.useCertificatesFromUserStore"].Value;
+                        this.Settings[Constants.ConfigKeys.UseCertificatesFromUserStore].Value;
                     bool userStoreKeyParsed = bool.TryParse(useUserStoreKeyValue, out useUserStore);
                     if (!userStoreKeyParsed)
                     {
                         WriteToEventLog(EventLogEntryType.Error,
                                         "Cannot convert a value \"{0}\" specified in the configuration file for the key \"{1}\" to Boolean. This configuration key has been ignored. Configuration file \"{2}\".\n\nCryptoController will use a Smart Cards.",
-                                        useUserStoreKeyValue, "ehealth.welteria.cryptoController.useCertificatesFromUserStore",
+                                        useUserStoreKeyValue, Constants.ConfigKeys.UseCertificatesFromUserStore,
                                         Configuration.FilePath);
                         this._CertificateStoreType = CertificateStoreType.SmartCard;
                     }
@@ -312,7 +312,7 @@ namespace Welteria.Client
 
                         WriteToEventLog(EventLogEntryType.Warning,
                                         "CryptoController will use only the User Store of the system for looking for a required user certificates.",
-                                        useUserStoreKeyValue, "ehealth.welteria.cryptoController.useCertificatesFromUserStore");
+                                        useUserStoreKeyValue, Constants.ConfigKeys.UseCertificatesFromUserStore);
                     }
                 }
 
@@ -655,7 +655,7 @@ namespace Welteria.Client
         /// <item>3. Certificate could not be verified to create a trust.</item>
         /// <item>4. Some other unexpected error has occured.</item></list></exception>
         /// <exception cref="ConfigurationErrorsException">An error occured while trying to read a configuration file. Profile could not be retrieved.</exception>
-        public string GetPatientData(global::Welteria.Client.PatientData personData, PresenceConfirmationLevel confirmationLevel = PresenceConfirmationLevel.None, string challenge = null)
+        public string GetPatientData(PatientData personData, PresenceConfirmationLevel confirmationLevel = PresenceConfirmationLevel.None, string challenge = null)
         {
             // Stays NoPinRequired when confirmationLevel is None, because the confirmation is
             // still initialised with some level below.
@@ -667,19 +667,19 @@ namespace Welteria.Client
 
             // Each client-side PatientData flag is mapped one by one to its contract flag. A flag
             // with no mapping here is dropped without a message.
-            if (personData.HasFlag(global::Welteria.Client.PatientData.BirthNumber))
+            if (personData.HasFlag(PatientData.BirthNumber))
             {
                 patientDataRequest.RequestedDataTypes |= Services.Contracts.PatientDataType.BirthNumber;
             }
-            if (personData.HasFlag(global::Welteria.Client.PatientData.JruzIdentifier))
+            if (personData.HasFlag(PatientData.JruzIdentifier))
             {
                 patientDataRequest.RequestedDataTypes |= Services.Contracts.PatientDataType.JruzIdentifier;
             }
-            if (personData.HasFlag(global::Welteria.Client.PatientData.PersonComputerNumber))
+            if (personData.HasFlag(PatientData.PersonComputerNumber))
             {
                 patientDataRequest.RequestedDataTypes |= Services.Contracts.PatientDataType.PersonComputerNumber;
             }
-            if (personData.HasFlag(global::Welteria.Client.PatientData.PersonMeaninglessIdentifier))
+            if (personData.HasFlag(PatientData.PersonMeaninglessIdentifier))
             {
                 patientDataRequest.RequestedDataTypes |= Services.Contracts.PatientDataType.PersonMeaninglessIdentifier;
             }
@@ -1297,15 +1297,15 @@ namespace Welteria.Client
             // instance.
             if (this._PatientPresenceConfirmationServiceAddress == null)
             {
-                if (false == this.Settings.AllKeys.Contains("ehealth.welteria.cryptoController.patientPresenceConfirmationServiceUri"))
+                if (false == this.Settings.AllKeys.Contains(Constants.ConfigKeys.PatientPresenceConfirmationServiceUri))
                 {
-                    ex = new RequestedOperationFailedException(String.Format("Cannot find a patient presence confirmation service URI in the current configuration. Please check, if key \"{0}\" is pressent in your config file.", "ehealth.welteria.cryptoController.patientPresenceConfirmationServiceUri"));
+                    ex = new RequestedOperationFailedException(String.Format("Cannot find a patient presence confirmation service URI in the current configuration. Please check, if key \"{0}\" is pressent in your config file.", Constants.ConfigKeys.PatientPresenceConfirmationServiceUri));
                     ex.Data.Add("CurrentConfigFile", Configuration.FilePath);
-                    ex.Data.Add("MissingConfigKey", "ehealth.welteria.cryptoController.patientPresenceConfirmationServiceUri");
+                    ex.Data.Add("MissingConfigKey", Constants.ConfigKeys.PatientPresenceConfirmationServiceUri);
                     throw ex;
                 }
 
-                this._PatientPresenceConfirmationServiceAddress = new Uri(Settings["ehealth.welteria.cryptoController.patientPresenceConfirmationServiceUri"].Value);
+                this._PatientPresenceConfirmationServiceAddress = new Uri(Settings[Constants.ConfigKeys.PatientPresenceConfirmationServiceUri].Value);
             }
 
             return this._PatientPresenceConfirmationServiceAddress;
@@ -1489,11 +1489,9 @@ namespace Welteria.Client
 
             if (Settings == null)
             {
-                ExeConfigurationFileMap filemap = new ExeConfigurationFileMap();
                 AssemblyName thisAssemblyName = Assembly.GetExecutingAssembly().GetName();
                 Uri asmPath = new Uri(thisAssemblyName.EscapedCodeBase);
                 string asmConfigFilePath = String.Format("{0}.config", asmPath.LocalPath);
-                string dll = asmConfigFilePath.Substring(asmConfigFilePath.LastIndexOf(@"\") + 1);
 
                 // A missing assembly .config file surfaces as FileNotFoundException, which the
                 // constructor passes on as its own FileNotFoundException.
@@ -1602,7 +1600,7 @@ namespace Welteria.Client
             // operation exception.
             wsFederationHttpBinding.Security.Mode = WSFederationHttpSecurityMode.TransportWithMessageCredential;
             // Both timeouts are 3 minutes.
-            wsFederationHttpBinding.ReceiveTimeout = new TimeSpan(0, 3, 0); ;
+            wsFederationHttpBinding.ReceiveTimeout = new TimeSpan(0, 3, 0);
             wsFederationHttpBinding.SendTimeout = new TimeSpan(0, 3, 0);
             // 6553600 bytes equals 6.25 MB, the maximum size of one received message.
             wsFederationHttpBinding.MaxReceivedMessageSize = 6553600; //6,25 Megabytes
@@ -1631,7 +1629,7 @@ namespace Welteria.Client
         {
             // messageFormat is passed through string.Format, so any braces in the text must be
             // escaped as {{ and }}.
-            EventLog.WriteEntry("EhealthCryptoController", string.Format(messageFormat, args), entryType);
+            EventLog.WriteEntry(Constants.EventSourceName, string.Format(messageFormat, args), entryType);
         }
 
         #endregion //Private methods
@@ -1700,7 +1698,7 @@ namespace Welteria.Client
 
                 // The encrypted identifier is signed, and the token's assertion id is added as a
                 // signed attribute, which binds the SEID to the token it was created with.
-                seid = SignData(uidEncrypted, signerCertificate, new SignedAttribute[] { new SignedAttribute("1.3.6.1.4.1.311.88.2.2", assertionId) });
+                seid = SignData(uidEncrypted, signerCertificate, new SignedAttribute[] { new SignedAttribute(Constants.CryptoOids.DocumentDescription, assertionId) });
             }
             catch (CertificateNotFoundException ex)
             {
@@ -1745,7 +1743,7 @@ namespace Welteria.Client
             }
 
             ContentInfo contentInfo = new ContentInfo(dataToEncrypt);
-            AlgorithmIdentifier aid = new AlgorithmIdentifier(new Oid("2.16.840.1.101.3.4.1.42"));
+            AlgorithmIdentifier aid = new AlgorithmIdentifier(new Oid(Constants.CryptoOids.AesOid));
 
             try
             {
@@ -1765,7 +1763,7 @@ namespace Welteria.Client
         internal static byte[] EncryptDataUsingBcc(byte[] dataToEncrypt, X509Certificate2[] certs)
         {
             byte[] encryptedData = null;
-            List<X509Certificate> bccRecipients = new List<Org.BouncyCastle.X509.X509Certificate>();
+            List<X509Certificate> bccRecipients = new List<X509Certificate>();
 
             X509CertificateParser certParser = new X509CertificateParser();
             foreach (var cert in certs)
@@ -1931,7 +1929,7 @@ namespace Welteria.Client
             ContentInfo ci = new ContentInfo(dataToSign);
             SignedCms sCms = new SignedCms(ci);
             CmsSigner signer = new CmsSigner(signerCertificate);
-            signer.DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1");
+            signer.DigestAlgorithm = new Oid(Constants.CryptoOids.Sha256);
 
             if (signedAttributes != null)
             {
@@ -1940,7 +1938,7 @@ namespace Welteria.Client
                     // Only the attribute with this OID is carried over, as a
                     // Pkcs9DocumentDescription holding the assertion id. Any other attribute is
                     // ignored on this path.
-                    if (attr.AttributeOid.Value == "1.3.6.1.4.1.311.88.2.2")
+                    if (attr.AttributeOid.Value == Constants.CryptoOids.DocumentDescription)
                     {
                         signer.SignedAttributes.Add(new Pkcs9DocumentDescription(attr.AttributeValue));
                     }
@@ -1972,11 +1970,11 @@ namespace Welteria.Client
             List<X509Certificate> certs = new List<X509Certificate>();
             certs.Add(signerCert);
             Org.BouncyCastle.X509.Store.X509CollectionStoreParameters parameters = new Org.BouncyCastle.X509.Store.X509CollectionStoreParameters(certs);
-            Org.BouncyCastle.X509.Store.IX509Store x509Store1 = Org.BouncyCastle.X509.Store.X509StoreFactory.Create(
+            Org.BouncyCastle.X509.Store.IX509Store x509Store = Org.BouncyCastle.X509.Store.X509StoreFactory.Create(
         "CERTIFICATE/COLLECTION",
         parameters);
 
-            signedDataGenerator.AddCertificates(x509Store1);
+            signedDataGenerator.AddCertificates(x509Store);
 
             //Sign and streem out the content!
             var pkp = new ETokenHardwareKeyParameters(signerCertificate);
@@ -1995,28 +1993,27 @@ namespace Welteria.Client
 
             AttributeTable attributeTable = new AttributeTable(attrSet);
 
-            signedDataGenerator.AddSigner(pkp, signerCert, "1.2.840.113549.1.1.11", attributeTable, null);
+            signedDataGenerator.AddSigner(pkp, signerCert, Constants.CryptoOids.Sha256WithRsaEncryption, attributeTable, null);
 
             //This could be heavy when the payload starts to grow ...
             CmsProcessable data = new CmsProcessableByteArray(dataToSign);
 
             // Passing true embeds the content, which matches the attached SignedCms output of the
             // non-legacy path.
-            var signedData1 = signedDataGenerator.Generate(CmsSignedGenerator.Data, data, true);
-            signedData = signedData1.ContentInfo.GetDerEncoded();
+            var cmsSignedData = signedDataGenerator.Generate(CmsSignedGenerator.Data, data, true);
+            signedData = cmsSignedData.ContentInfo.GetDerEncoded();
 
             return signedData;
         }
 
         private static AttributeX CreateSignedAttribute(string attributeOid, string attributeValue)
         {
-            DerObjectIdentifier oid1 = new DerObjectIdentifier(attributeOid);
+            DerObjectIdentifier oid = new DerObjectIdentifier(attributeOid);
             // DerPrintableString allows only a restricted character set, so an attribute value
             // must fit within it.
-            Asn1Set val1 = new DerSet(new DerPrintableString(attributeValue));
+            Asn1Set values = new DerSet(new DerPrintableString(attributeValue));
 
-            AttributeX a1 = new AttributeX(oid1, val1);
-            return a1;
+            return new AttributeX(oid, values);
         }
 
         private SecurityToken GetAuthenticationTokenForPpcServices()
@@ -2057,16 +2054,16 @@ namespace Welteria.Client
                 string redirectAddress = "https://notneeded.com";
                 string tcTokenUrl = string.Empty;
 
-                if (false == this.Settings.AllKeys.Contains("ehealth.welteria.cryptoController.eidClientAppUri"))
+                if (false == this.Settings.AllKeys.Contains(Constants.ConfigKeys.EidClientAppUri))
                 {
                     RequestedOperationFailedException ex = new RequestedOperationFailedException(String.Format("Cannot find a eID client application URI in the current configuration."));
                     ex.Data.Add("CurrentConfigFile", Configuration.FilePath);
-                    ex.Data.Add("MissingConfigKey", "ehealth.welteria.cryptoController.eidClientAppUri");
+                    ex.Data.Add("MissingConfigKey", Constants.ConfigKeys.EidClientAppUri);
                     throw ex;
                 }
                 try
                 {
-                    string eidClientAppBeginning = this.Settings["ehealth.welteria.cryptoController.eidClientAppUri"]?.Value;
+                    string eidClientAppBeginning = this.Settings[Constants.ConfigKeys.EidClientAppUri]?.Value;
                     tcTokenUrl = eidClientAppBeginning + "?tcTokenUrl=" + HttpUtility.UrlEncode(tcTokenAddress);
                 }
                 catch (Exception ex)
@@ -2121,12 +2118,12 @@ namespace Welteria.Client
                         // into the exception message.
                         Stream stream = response.GetResponseStream();
                         StreamReader reader = new StreamReader(stream);
-                        string test = reader.ReadToEnd();
+                        string responseText = reader.ReadToEnd();
                         reader.Close();
                         stream.Close();
 
                         // handle result
-                        throw new Exception("eClientApp returned error: " + test);
+                        throw new Exception("eClientApp returned error: " + responseText);
                     }
                     finally
                     {
@@ -2160,8 +2157,7 @@ namespace Welteria.Client
 
         private HttpWebRequest CreateRequest(string url)
         {
-            HttpWebRequest request = null;
-            request = (HttpWebRequest)WebRequest.Create(url);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             // Automatic redirects are off so the loop can inspect each 303 or 302 and its Location
             // header itself.
             request.AllowAutoRedirect = false;

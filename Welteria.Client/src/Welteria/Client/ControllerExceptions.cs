@@ -38,7 +38,7 @@ namespace Welteria.Client
     [Serializable]
     public class UnableContactIdentityProviderException : Exception
     {
-        private const int UnableContactIdentityProviderExceptionHResult = unchecked((int)Constants.InternalErrorCodes.AuthenticationServiceUnaviable);
+        private const int UnableContactIdentityProviderExceptionHResult = unchecked((int)Constants.InternalErrorCodes.AuthenticationServiceUnavailable);
 
         protected UnableContactIdentityProviderException(SerializationInfo serializationInfo, StreamingContext context) : base(serializationInfo, context) { }
         public UnableContactIdentityProviderException(string message, Exception innerException) : base(message, innerException) { HResult = UnableContactIdentityProviderExceptionHResult; }

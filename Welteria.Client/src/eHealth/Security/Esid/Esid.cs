@@ -21,7 +21,7 @@ namespace eHealth.Security.Esid
     {
         private XmlNamespaceManager _XnsManager;
 
-        static readonly Oid DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1"); //sha256
+        static readonly Oid DigestAlgorithm = new Oid(CompositionHash.SHA256AlgorithmIdentifier);
         static readonly Oid EncryptionAlgorithm = new Oid("2.16.840.1.101.3.4.1.42");  //aes256
         /// <summary>
         /// These HRESULTs are compared against Marshal.GetHRForException to turn signature failures

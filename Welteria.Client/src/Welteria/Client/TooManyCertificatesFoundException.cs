@@ -12,7 +12,7 @@ namespace Welteria.Client
         /// <summary>
         /// Fixed HResult marking more than one certificate matching the search criteria.
         /// </summary>
-        private const int TooManyCertificatesFoundExceptionHResult = -402600955;
+        private const int TooManyCertificatesFoundExceptionHResult = unchecked((int)Constants.InternalErrorCodes.TooManyCertificates);
 
         /// <summary>
         /// Deserialization constructor; the HResult comes from the serialized data.

@@ -12,7 +12,7 @@ namespace Welteria.Client
         /// <summary>
         /// Fixed HResult so callers can recognise this failure by code after it crosses boundaries.
         /// </summary>
-        private const int PatientAuthenticationFailureExceptionHResult = -402600952;
+        private const int PatientAuthenticationFailureExceptionHResult = unchecked((int)Constants.InternalErrorCodes.PatientAuthenticationFailure);
 
         /// <summary>
         /// Needed so the exception can be deserialized; the HResult comes back from the serialized

@@ -12,7 +12,7 @@ namespace Welteria.Client
         /// <summary>
         /// Fixed HResult for trust failures on the server or service certificate.
         /// </summary>
-        private const int TrustFailureExceptionHResult = -402600954;
+        private const int TrustFailureExceptionHResult = unchecked((int)Constants.InternalErrorCodes.TrustFailure);
 
         /// <summary>
         /// Deserialization constructor; the HResult is restored from serialized data.

@@ -42,7 +42,7 @@ namespace Welteria.Client
             /// </summary>
             internal const string ComponentConfigurationDomain = "ehealth.welteria.cryptoController";
             internal const string UseCertificatesFromUserStore = "ehealth.welteria.cryptoController.useCertificatesFromUserStore";
-            internal const string PatientPresenceConfigrmationServiceUri = "ehealth.welteria.cryptoController.patientPresenceConfirmationServiceUri";
+            internal const string PatientPresenceConfirmationServiceUri = "ehealth.welteria.cryptoController.patientPresenceConfirmationServiceUri";
             internal const string EidClientAppUri = "ehealth.welteria.cryptoController.eidClientAppUri";
             internal const string WelteriaAuthServiceUri = "ehealth.welteria.cryptoController.WelteriaStsServiceBaseUri";
             internal const string UserResponseTimeout = "ehealth.welteria.cryptoController.userResponseTimeout";
@@ -97,7 +97,7 @@ namespace Welteria.Client
             /// </summary>
             internal const uint CertificateNotFound = 3892366337;
             internal const uint RequestedOperationFailed = 3892366338;
-            internal const uint AuthenticationServiceUnaviable = 3892366339;
+            internal const uint AuthenticationServiceUnavailable = 3892366339;
             internal const uint UnknownServiceIdentifier = 3892366340;
             internal const uint TooManyCertificates = 3892366341;
             internal const uint TrustFailure = 3892366342;

@@ -79,15 +79,15 @@ namespace Welteria.Client
         internal static void VerifySignatureUsingBC(byte[] signedData, bool verifySignatureOnly)
         {
             bool signatureIsValid = false;
-            Org.BouncyCastle.Cms.CmsSignedData bounceCastleSignedData = new Org.BouncyCastle.Cms.CmsSignedData(signedData);
-            Org.BouncyCastle.Cms.SignerInformationStore bounceCastleSigners = bounceCastleSignedData.GetSignerInfos();
-            Org.BouncyCastle.X509.Store.IX509Store bounceCastleCertificates = bounceCastleSignedData.GetCertificates("COLLECTION");
+            Org.BouncyCastle.Cms.CmsSignedData bouncyCastleSignedData = new Org.BouncyCastle.Cms.CmsSignedData(signedData);
+            Org.BouncyCastle.Cms.SignerInformationStore bouncyCastleSigners = bouncyCastleSignedData.GetSignerInfos();
+            Org.BouncyCastle.X509.Store.IX509Store bouncyCastleCertificates = bouncyCastleSignedData.GetCertificates("COLLECTION");
 
-            System.Collections.ICollection signersCollection = bounceCastleSigners.GetSigners();
+            System.Collections.ICollection signersCollection = bouncyCastleSigners.GetSigners();
             foreach (Object signer in signersCollection)
             {
                 Org.BouncyCastle.Cms.SignerInformation requestSigner = (Org.BouncyCastle.Cms.SignerInformation)signer;
-                System.Collections.ICollection certificatesCollection = bounceCastleCertificates.GetMatches(requestSigner.SignerID);
+                System.Collections.ICollection certificatesCollection = bouncyCastleCertificates.GetMatches(requestSigner.SignerID);
                 Org.BouncyCastle.X509.X509Certificate signerCert = null;
                 System.Collections.IEnumerator currentCertEnum = certificatesCollection.GetEnumerator();
                 // Only the first certificate matching the signer ID is used; a signer that none
@@ -128,9 +128,9 @@ namespace Welteria.Client
             {
                 using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
                 {
-                    Org.BouncyCastle.Cms.CmsSignedData bounceCastleSignedData = new Org.BouncyCastle.Cms.CmsSignedData(signedData);
-                    Org.BouncyCastle.Cms.SignerInformationStore bounceCastleSigners = bounceCastleSignedData.GetSignerInfos();
-                    bounceCastleSignedData.SignedContent.Write(stream);
+                    Org.BouncyCastle.Cms.CmsSignedData bouncyCastleSignedData = new Org.BouncyCastle.Cms.CmsSignedData(signedData);
+                    Org.BouncyCastle.Cms.SignerInformationStore bouncyCastleSigners = bouncyCastleSignedData.GetSignerInfos();
+                    bouncyCastleSignedData.SignedContent.Write(stream);
                     msgContent = stream.ToArray();
                 }
             }

@@ -11,7 +11,7 @@ namespace Welteria.Client
     /// </summary>
     internal class PromptForResponse
     {
-        private const int DETAULT_TIMEOUT_FOR_RESPONSE = 60; // 60sec or 1min.
+        private const int DEFAULT_TIMEOUT_FOR_RESPONSE = 60; // 60sec or 1min.
         private int _Timeout;
         public int Timeout
         {
@@ -19,7 +19,7 @@ namespace Welteria.Client
             set { _Timeout = value; }
         }
 
-        public PromptForResponse() : this(DETAULT_TIMEOUT_FOR_RESPONSE)
+        public PromptForResponse() : this(DEFAULT_TIMEOUT_FOR_RESPONSE)
         {
         }
 
@@ -54,13 +54,13 @@ namespace Welteria.Client
             SmartCard card = cardManager.GetCard(cardsWithRightsReaders[0]);
 
             // verify reader features:
-            bool caRequired = false;
+            bool requiredFeaturesSupported = false;
             try
             {
                 SmartCardReaderFeature[] allAvailableFeatures = reader.GetSupportedFeatureList();
                 // The reader must offer display, keypad and keypad entry all at once; any one
                 // missing rejects it.
-                caRequired = allAvailableFeatures.Contains(SmartCardReaderFeature.Display)
+                requiredFeaturesSupported = allAvailableFeatures.Contains(SmartCardReaderFeature.Display)
                           && allAvailableFeatures.Contains(SmartCardReaderFeature.KeyPad)
                           && allAvailableFeatures.Contains(SmartCardReaderFeature.KeyPadEntry);
             }
@@ -68,33 +68,33 @@ namespace Welteria.Client
             {
                 throw new FeaturesNotSuportedByReaderException(fnsex.ReaderName, fnsex.Message);
             }
-            if (!caRequired)
+            if (!requiredFeaturesSupported)
             {
                 throw new FeaturesNotSuportedByReaderException(cardsWithRightsReaders[0], string.Format(@"Card reader '{0}' does not support required features.", cardsWithRightsReaders[0]));
             }
             SmartCardReaderDisplayPoperties dispProp = reader.GetDisplayProperties();
             int imaginaryDisplayX = dispProp.CharactersPerRow;
             int imaginaryDisplayY = dispProp.Rows;
-            string[] challendgeToDisplay = ParsePromptText(promptText, imaginaryDisplayY, imaginaryDisplayX);
+            string[] challengeToDisplay = ParsePromptText(promptText, imaginaryDisplayY, imaginaryDisplayX);
             int selectPositionRowOnDesktopDisplay = 0;
             int selectPositionColOnDesktopDisplay = 0;
 
             // Puts the key-entry cursor just after the last text. Example: on a 16-column display
             // a last line of 15 characters puts it at column 15 of that row, and a last line of 16
             // at column 0 of the next row.
-            if ((challendgeToDisplay.Length < imaginaryDisplayY + 1)
-             && ((challendgeToDisplay[challendgeToDisplay.Length - 1].Length == imaginaryDisplayX)))
+            if ((challengeToDisplay.Length < imaginaryDisplayY + 1)
+             && ((challengeToDisplay[challengeToDisplay.Length - 1].Length == imaginaryDisplayX)))
             {
                 // Zero-based, so this is the row after the last line of text.
-                selectPositionRowOnDesktopDisplay = (challendgeToDisplay.Length - 1) + 1; //Zero based offset.
+                selectPositionRowOnDesktopDisplay = (challengeToDisplay.Length - 1) + 1; //Zero based offset.
                 selectPositionColOnDesktopDisplay = 0;
             }
             else
             {
-                if (challendgeToDisplay[challendgeToDisplay.Length - 1].Length - 1 < imaginaryDisplayX)
+                if (challengeToDisplay[challengeToDisplay.Length - 1].Length - 1 < imaginaryDisplayX)
                 {
-                    selectPositionRowOnDesktopDisplay = challendgeToDisplay.Length - 1;
-                    selectPositionColOnDesktopDisplay = (challendgeToDisplay[challendgeToDisplay.Length - 1].Length - 1) + 1;
+                    selectPositionRowOnDesktopDisplay = challengeToDisplay.Length - 1;
+                    selectPositionColOnDesktopDisplay = (challengeToDisplay[challengeToDisplay.Length - 1].Length - 1) + 1;
                 }
                 else
                 {
@@ -104,7 +104,7 @@ namespace Welteria.Client
             }
             try
             {
-                reader.DisplayText(challendgeToDisplay, _Timeout);
+                reader.DisplayText(challengeToDisplay, _Timeout);
                 keyPressed = reader.ReadKey(ReadKeyMode.GraphicalString, selectPositionRowOnDesktopDisplay, selectPositionColOnDesktopDisplay, _Timeout);
       
             }
@@ -228,40 +228,40 @@ namespace Welteria.Client
             string retVal = "";
             switch (key)
             {
-                case 48:
+                case (int)ReadKeyResuls.Zero:
                     retVal = "0";
                     break;
-                case 49:
+                case (int)ReadKeyResuls.One:
                     retVal = "1";
                     break;
-                case 50:
+                case (int)ReadKeyResuls.Two:
                     retVal = "2";
                     break;
-                case 51:
+                case (int)ReadKeyResuls.Three:
                     retVal = "3";
                     break;
-                case 52:
+                case (int)ReadKeyResuls.Four:
                     retVal = "4";
                     break;
-                case 53:
+                case (int)ReadKeyResuls.Five:
                     retVal = "5";
                     break;
-                case 54:
+                case (int)ReadKeyResuls.Six:
                     retVal = "6";
                     break;
-                case 55:
+                case (int)ReadKeyResuls.Seven:
                     retVal = "7";
                     break;
-                case 56:
+                case (int)ReadKeyResuls.Eight:
                     retVal = "8";
                     break;
-                case 57:
+                case (int)ReadKeyResuls.Nine:
                     retVal = "9";
                     break;
-                case 13:
+                case (int)ReadKeyResuls.OK:
                     retVal = "OK";
                     break;
-                case 27:
+                case (int)ReadKeyResuls.Cancel:
                     retVal = "Cancel";
                     break;
                 default:

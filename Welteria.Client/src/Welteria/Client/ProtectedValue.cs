@@ -14,7 +14,7 @@ namespace Welteria.Client
     internal class ProtectedValue : IDisposable
     {
         // internal fields
-        private static byte _StartMark = (byte)0x0;
+        private static byte _StartMark = 0x0;
 
         // instance fields
         private bool _isProtected;

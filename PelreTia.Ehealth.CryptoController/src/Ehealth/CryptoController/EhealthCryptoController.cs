@@ -133,11 +133,11 @@ namespace PelreTia.Ehealth.CryptoController
 
                 if (Settings.AllKeys.Contains("useCertificatesFromUserStore"))
                 {
-                    bool resLoosedCheck = false;
+                    bool useUserStore = false;
                     string settingVal = Settings["useCertificatesFromUserStore"].Value;                    
-                    bool resStrictCheck = bool.TryParse(settingVal, out resLoosedCheck);
+                    bool userStoreKeyParsed = bool.TryParse(settingVal, out useUserStore);
 
-                    if (!resStrictCheck)
+                    if (!userStoreKeyParsed)
                     {
                         WriteToEventLog(
                             EventLogEntryType.Error
@@ -149,7 +149,7 @@ namespace PelreTia.Ehealth.CryptoController
                         _CertificateStoreType = CertificateStoreType.SmartCard;
                     }
 
-                    else if (resLoosedCheck)
+                    else if (useUserStore)
                     {                        
                         _CertificateStoreType = CertificateStoreType.UserStore;
                         WriteToEventLog(EventLogEntryType.Warning, "CryptoController will use only the User Store of the system for looking for a required user certificates.", settingVal, "useCertificatesFromUserStore");                             
@@ -428,7 +428,7 @@ namespace PelreTia.Ehealth.CryptoController
                 ContentInfo contentInfo = new ContentInfo(data);
                 // This OID selects AES-256 in CBC mode as the content-encryption algorithm, as the
                 // comment in CreateSeid also states.
-                AlgorithmIdentifier algIdentifier = new AlgorithmIdentifier(new Oid("2.16.840.1.101.3.4.1.42"));
+                AlgorithmIdentifier algIdentifier = new AlgorithmIdentifier(new Oid(Constants.CryptoOids.AesOid));
                 EnvelopedCms ecms = new EnvelopedCms(contentInfo, algIdentifier);
 
                 //retrieve certificates of all nZIS services as recipients
@@ -509,7 +509,7 @@ namespace PelreTia.Ehealth.CryptoController
                 } 
 
                 // AES-256 content encryption algorithm
-                var alg = new AlgorithmIdentifier(new Oid("2.16.840.1.101.3.4.1.42"));
+                var alg = new AlgorithmIdentifier(new Oid(Constants.CryptoOids.AesOid));
 
                 // Create a new EnvelopedCms object and encrypt
                 var ecms = new EnvelopedCms(contentInfo, alg);
@@ -593,9 +593,9 @@ namespace PelreTia.Ehealth.CryptoController
                 byte[] signedBytes = Convert.FromBase64String(base64EncodedSeid);
 
                 //retrieve the health professional encryption certificate
-                var params_certs = CertificatesHelper.GetHealthProfessionalCertificate(CertificatePurpose.Encryption, _CertificateStoreType);
+                var encryptionCert = CertificatesHelper.GetHealthProfessionalCertificate(CertificatePurpose.Encryption, _CertificateStoreType);
 
-                if (params_certs == null)
+                if (encryptionCert == null)
                 {
                     string cnfExMessage = "Could not find a health professional encrypting certificate.";
 
@@ -628,12 +628,12 @@ namespace PelreTia.Ehealth.CryptoController
                     throw new ArgumentException("SEID must be signed exactly by one signer!");
                 }
 
-                CryptographicAttributeObject descriptionOfDocument_attr = null;
+                CryptographicAttributeObject descriptionOfDocumentAttribute = null;
                 foreach (CryptographicAttributeObject attr in signedCms.SignerInfos[0].SignedAttributes)
                 {
-                    if (attr.Oid.Value == "1.3.6.1.4.1.311.88.2.2") //signer_attr.oid= attribute (descrition of document)
+                    if (attr.Oid.Value == Constants.CryptoOids.DocumentDescription) //signer_attr.oid= attribute (descrition of document)
                     {
-                        descriptionOfDocument_attr = attr;
+                        descriptionOfDocumentAttribute = attr;
                         break;
                     }
                 }
@@ -641,9 +641,9 @@ namespace PelreTia.Ehealth.CryptoController
                 string documentName = string.Empty;
 
                 // If no signer attribute has the document-description OID,
-                // descriptionOfDocument_attr is still null here and this loop throws, which is
+                // descriptionOfDocumentAttribute is still null here and this loop throws, which is
                 // wrapped as an extraction failure.
-                foreach (AsnEncodedData value in descriptionOfDocument_attr.Values)
+                foreach (AsnEncodedData value in descriptionOfDocumentAttribute.Values)
                 {
                     if (value is Pkcs9DocumentDescription)
                     {
@@ -666,7 +666,7 @@ namespace PelreTia.Ehealth.CryptoController
                 // Decryption only looks in this one-certificate collection, so it succeeds only if
                 // the health professional encryption certificate is one of the envelope's
                 // recipients.
-                recCollection.Add(params_certs);
+                recCollection.Add(encryptionCert);
 
                 ecms.Decrypt(recCollection);
 
@@ -995,8 +995,8 @@ namespace PelreTia.Ehealth.CryptoController
             {
                 var configMap = new ExeConfigurationFileMap();
 
-                AssemblyName assembyName = Assembly.GetExecutingAssembly().GetName();
-                Uri assemblyCodeLocation = new Uri(assembyName.EscapedCodeBase);
+                AssemblyName assemblyName = Assembly.GetExecutingAssembly().GetName();
+                Uri assemblyCodeLocation = new Uri(assemblyName.EscapedCodeBase);
 
                 // The config file is the assembly file name plus ".config" in the same folder, for
                 // example Crypto.dll gives Crypto.dll.config.

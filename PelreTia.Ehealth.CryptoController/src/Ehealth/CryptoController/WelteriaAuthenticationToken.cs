@@ -23,12 +23,12 @@ namespace PelreTia.Ehealth.CryptoController
         /// <param name="baseToken">A generic xml security token instance</param>
         /// <param name="validityChainInfo">Authentication certificate validity chain info</param>
         /// <param name="samlAssertionId">Saml assertion identifier</param>
-        internal WelteriaAuthenticationToken(GenericXmlSecurityToken baseToken, AuthenticationCertificateInfo validityChainInfo, string samlAssertionId)
+        internal WelteriaAuthenticationToken(GenericXmlSecurityToken baseToken, AuthenticationCertificateInfo authenticationCertificateInfo, string samlAssertionId)
             : base(baseToken.TokenXml, baseToken.ProofToken, baseToken.ValidFrom, baseToken.ValidTo, baseToken.InternalTokenReference, baseToken.ExternalTokenReference, baseToken.AuthorizationPolicies)
         {
             // Wraps the issued token unchanged and adds the certificate details and SAML assertion
             // id for later message handling.
-            this.AuthenticationCertificateDetails = validityChainInfo;
+            this.AuthenticationCertificateDetails = authenticationCertificateInfo;
             this.SamlAssertionId = samlAssertionId;
         }
     }

@@ -617,8 +617,7 @@ namespace PelreTia.Security.SmartCards
         {
             // Returns null rather than an empty array when no readers are listed. A
             // ServiceStoppedException from the listing passes through to the caller.
-            string[] availableReaders = new string[] { };
-            availableReaders = this.GetAvailableReaders(context);
+            string[] availableReaders = this.GetAvailableReaders(context);
 
             if (availableReaders == null || availableReaders.Length == 0)
                 return null;
@@ -998,10 +997,10 @@ namespace PelreTia.Security.SmartCards
                 {
                     // GetExceptionForHR returns null for a code that is not negative. Such codes
                     // fall back to a Win32Exception carrying the code.
-                    var exception = (Exception)Marshal.GetExceptionForHR(res);
+                    var exception = Marshal.GetExceptionForHR(res);
 
                     if (exception == null)
-                        exception = new Win32Exception(res, $"SCardControl failed with result code {(WinApiResultCodes)(long)res}.");
+                        exception = new Win32Exception(res, $"SCardControl failed with result code {(WinApiResultCodes)res}.");
 
                     throw exception;
                 }

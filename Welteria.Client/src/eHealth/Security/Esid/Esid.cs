@@ -124,8 +124,7 @@ namespace eHealth.Security.Esid
         /// </summary>
         public byte[] Encode(X509Certificate2 signer, X509Certificate2[] recipients)
         {
-            byte[] encoded = null;
-            encoded = PrepareEsidContentAsn1();
+            byte[] encoded = PrepareEsidContentAsn1();
             encoded = Sign(encoded, signer);
             encoded = Encrypt(encoded, recipients);
             return encoded;
@@ -237,10 +236,6 @@ namespace eHealth.Security.Esid
                             throw new CryptographicException(string.Format("Unable to verify ESID signature. {1} [HResult:{0}]", Marshal.GetHRForException(err), err.Message), err);
                     }
                 }
-                catch
-                {
-                    throw;
-                }
             }
             // Content is returned for every status that does not throw, including InvalidSignature
             // and NotVerified.
@@ -283,7 +278,7 @@ namespace eHealth.Security.Esid
 
             // The cast throws InvalidCastException when the payload's top-level object is not a
             // SEQUENCE.
-            ESIDContentAsn1 esidAsn1 = new ESIDContentAsn1((Org.BouncyCastle.Asn1.Asn1Sequence)Asn1Object.FromByteArray(decodedData));
+            ESIDContentAsn1 esidAsn1 = new ESIDContentAsn1((Asn1Sequence)Asn1Object.FromByteArray(decodedData));
 
             IDPrZS = esidAsn1.IdPrZS;
             IDAT = esidAsn1.IdAt;
@@ -424,12 +419,12 @@ namespace eHealth.Security.Esid
             return hash;            
         }
 
-        private XmlNode[] ExtractCompositionsFromEhtalkMessage(XmlDocument ehtalkMssage)
+        private XmlNode[] ExtractCompositionsFromEhtalkMessage(XmlDocument ehtalkMessage)
         {
             XslCompiledTransform transform = new XslCompiledTransform();
             transform.Load(XmlReader.Create(new StringReader(XSL_TRANSFORMATION_SCHEMA)));
             MemoryStream ms = new MemoryStream();
-            transform.Transform(ehtalkMssage, null, ms);
+            transform.Transform(ehtalkMessage, null, ms);
             ms.Position = 0;
             StreamReader reader = new StreamReader(ms);
             string esidDocContent = reader.ReadToEnd();

@@ -63,12 +63,12 @@ namespace eHealth.Security.Esid
         {
             if (Welteria.Client.EhealthCryptoController.IsLegacyWindowsVersion())
             {
-                string oid_signingTime = PkcsObjectIdentifiers.Pkcs9AtSigningTime.Id;
+                string signingTimeOid = PkcsObjectIdentifiers.Pkcs9AtSigningTime.Id;
                 // InvariantCulture keeps the digits ASCII and the calendar Gregorian whatever the
                 // user's locale is.
                 string signingTime = DateTime.UtcNow.ToString(SigningTimeFormat, CultureInfo.InvariantCulture) + "Z";
                 List<Welteria.Client.SignedAttribute> signedAttr = new List<Welteria.Client.SignedAttribute>();
-                signedAttr.Add(new Welteria.Client.SignedAttribute(oid_signingTime, signingTime));
+                signedAttr.Add(new Welteria.Client.SignedAttribute(signingTimeOid, signingTime));
 
                 return Welteria.Client.EhealthCryptoController.SignDataUsingBC(esidContentRawData, signerCertificate, signedAttr.ToArray());
             }
@@ -116,15 +116,8 @@ namespace eHealth.Security.Esid
             // final.
             if (signatureStatus == EsidSignatureStatus.NotVerified)
             {
-                try
-                {
-                    Welteria.Client.Helper.VerifySignatureUsingBC(esidRawData, true);// verify the signature only
-                    signatureStatus = EsidSignatureStatus.UnableToVerifySigner;
-                }
-                catch
-                {
-                    throw;
-                }
+                Welteria.Client.Helper.VerifySignatureUsingBC(esidRawData, true);// verify the signature only
+                signatureStatus = EsidSignatureStatus.UnableToVerifySigner;
             }
             // Content is extracted separately and returned for every status that does not throw.
             return Welteria.Client.Helper.GetSignedMessageContent(esidRawData);

@@ -105,8 +105,8 @@ namespace PelreTia.Ehealth.CryptoController
             try
             {
                 //if the Event Log source does not exists we simply create it
-                if (!System.Diagnostics.EventLog.SourceExists("EhealthCryptoController"))
-                    System.Diagnostics.EventLog.CreateEventSource("EhealthCryptoController", "Application");
+                if (!EventLog.SourceExists("EhealthCryptoController"))
+                    EventLog.CreateEventSource("EhealthCryptoController", "Application");
             }
             catch (System.Security.SecurityException se)
             {
@@ -1037,7 +1037,7 @@ namespace PelreTia.Ehealth.CryptoController
         {
             // The "EhealthCryptoController" source must exist; InitializeComponent creates it
             // under the Application log before any write.
-            System.Diagnostics.EventLog.WriteEntry("EhealthCryptoController", 
+            EventLog.WriteEntry("EhealthCryptoController", 
                                                     string.Format(messageFormat, args), 
                                                     entryType);
         }

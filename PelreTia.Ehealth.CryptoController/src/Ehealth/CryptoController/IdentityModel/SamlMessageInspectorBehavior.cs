@@ -14,7 +14,7 @@ namespace PelreTia.Ehealth.CryptoController.IdentityModel
         /// </summary>
         public SamlMessageInspector CurrentSamlInspector { get; private set; }
 
-        public void AddBindingParameters(System.ServiceModel.Description.ServiceEndpoint endpoint, System.ServiceModel.Channels.BindingParameterCollection bindingParameters)
+        public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
         {
             // no implementation
         }
@@ -25,7 +25,7 @@ namespace PelreTia.Ehealth.CryptoController.IdentityModel
         /// </summary>
         /// <param name="endpoint">Service endpoint</param>
         /// <param name="clientRuntime">Client runtime</param>
-        public void ApplyClientBehavior(System.ServiceModel.Description.ServiceEndpoint endpoint, System.ServiceModel.Dispatcher.ClientRuntime clientRuntime)
+        public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
         {
             // Create saml inspector
             if (this.CurrentSamlInspector == null)
@@ -38,12 +38,12 @@ namespace PelreTia.Ehealth.CryptoController.IdentityModel
             clientRuntime.MessageInspectors.Add(this.CurrentSamlInspector);
         }
 
-        public void ApplyDispatchBehavior(System.ServiceModel.Description.ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+        public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
         {
             // no implementation
         }
 
-        public void Validate(System.ServiceModel.Description.ServiceEndpoint endpoint)
+        public void Validate(ServiceEndpoint endpoint)
         {
             // no implementation
         }

@@ -47,7 +47,7 @@ namespace Welteria.Client.Interop
         /// native pointer and its byte length.
         /// </summary>
         [DllImport(MDProxyLibraryPath, SetLastError = true, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern int MDProxySignData(MDProxyInstanceHandle mdProxyInstanceDataPointer, int cointainerIndex, byte[] dataToSign, int dataToSignLength, ref IntPtr signedDataBufferHandle, ref Int32 signedDataBufferLength);
+        internal static extern int MDProxySignData(MDProxyInstanceHandle mdProxyInstanceDataPointer, int containerIndex, byte[] dataToSign, int dataToSignLength, ref IntPtr signedDataBufferHandle, ref Int32 signedDataBufferLength);
 
         /// <summary>
         /// The struct is marshalled in both directions, so the native side can write results back

@@ -9,7 +9,7 @@ namespace PelreTia.Ehealth.CryptoController
     [Serializable]
     public class UnableContactIdentityProviderException : Exception
     {
-        private const int UnableContactIdentityProviderExceptionHResult = unchecked((int)0xE800CC03);
+        private const int UnableContactIdentityProviderExceptionHResult = unchecked((int)Welteria.Client.Constants.InternalErrorCodes.AuthenticationServiceUnavailable);
 
         /// <summary>
         /// Constructs a new UnableContactIdentityProviderException instance

@@ -95,14 +95,14 @@ namespace Welteria.Client
             /// <summary>
             /// The codes are consecutive values, so a new code continues the sequence.
             /// </summary>
-            internal const uint CertificateNotFound = 3892366337;
-            internal const uint RequestedOperationFailed = 3892366338;
-            internal const uint AuthenticationServiceUnavailable = 3892366339;
-            internal const uint UnknownServiceIdentifier = 3892366340;
-            internal const uint TooManyCertificates = 3892366341;
-            internal const uint TrustFailure = 3892366342;
-            internal const uint SecureChannelFailure = 3892366343;
-            internal const uint PatientAuthenticationFailure = 3892366344;            
+            internal const uint CertificateNotFound = 0xE800CC01;
+            internal const uint RequestedOperationFailed = 0xE800CC02;
+            internal const uint AuthenticationServiceUnavailable = 0xE800CC03;
+            internal const uint UnknownServiceIdentifier = 0xE800CC04;
+            internal const uint TooManyCertificates = 0xE800CC05;
+            internal const uint TrustFailure = 0xE800CC06;
+            internal const uint SecureChannelFailure = 0xE800CC07;
+            internal const uint PatientAuthenticationFailure = 0xE800CC08;            
         }
 
         internal static class RemoteErrorCodes

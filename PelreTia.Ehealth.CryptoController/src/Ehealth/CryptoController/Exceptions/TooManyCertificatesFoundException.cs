@@ -13,7 +13,7 @@ namespace PelreTia.Ehealth.CryptoController.Exceptions
         /// The custom facility code is shared in style with the other library exceptions so callers
         /// can tell them apart by HResult.
         /// </summary>
-        private const int TooManyCertificatesFoundExceptionHResult = unchecked((int)0xE800CC05);
+        private const int TooManyCertificatesFoundExceptionHResult = unchecked((int)Welteria.Client.Constants.InternalErrorCodes.TooManyCertificates);
 
         /// <summary>
         /// Constructs a new TooManyCertificatesFoundException instance

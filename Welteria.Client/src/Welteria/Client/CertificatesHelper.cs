@@ -61,10 +61,10 @@ namespace Welteria.Client
         /// Finds most suitable certificate using given criteria.
         /// </summary>
         /// <param name="certificateSubjectPattern">The certificate subject pattern to match with certificate.Subject, i.e. "^.*OU=Zdravotnicky pracovnik, O=NCZI, C=SK$".</param>
-        /// <param name="certificatePurspose">The certificate's purpose.</param>
+        /// <param name="certificatePurpose">The certificate's purpose.</param>
         /// <param name="storeType">The type of store to look up into.</param>
         /// <returns>Collection of matching certificates.</returns>
-        private static X509Certificate2Collection FindSuitableCertificate(string certificateSubjectPattern, CertificatePurpose certificatePurspose, CertificateStoreType storeType)
+        private static X509Certificate2Collection FindSuitableCertificate(string certificateSubjectPattern, CertificatePurpose certificatePurpose, CertificateStoreType storeType)
         {
             X509Certificate2[] allCertificates = null;
             // Only the user store and smart card types are handled. storeType must be one of them
@@ -82,17 +82,17 @@ namespace Welteria.Client
             string certificateOidValue = String.Empty;
             // A purpose not listed here leaves the OID empty. No EKU value equals an empty string,
             // so nothing is found.
-            switch (certificatePurspose)
+            switch (certificatePurpose)
             {
-                case CertificatePurpose.ClientAuthentication:
+                case CertificatePurpose.Authentication:
                     certificateOidValue = Constants.CertificateOids.ClientAuthentication;
                     break;
 
-                case CertificatePurpose.DocumentSigning:
+                case CertificatePurpose.Signing:
                     certificateOidValue = Constants.CertificateOids.DocumentSigning;
                     break;
 
-                case CertificatePurpose.FileSystemEncription:
+                case CertificatePurpose.Encryption:
                     certificateOidValue = Constants.CertificateOids.FileSystemEncryption;
                     break;
             }

@@ -3,17 +3,13 @@ using System;
 namespace Welteria.Client
 {
     /// <summary>
-    /// The purpose a certificate is looked up for; the second three names are the same purposes
-    /// under the names CertificatesHelper reads.
+    /// The purpose a certificate is looked up for.
     /// </summary>
     public enum CertificatePurpose
     {
         Authentication,
         Signing,
-        Encryption,
-        ClientAuthentication = Authentication,
-        DocumentSigning = Signing,
-        FileSystemEncription = Encryption
+        Encryption
     }
 
     public enum CertificateStoreType

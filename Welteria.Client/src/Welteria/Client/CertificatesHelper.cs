@@ -22,20 +22,7 @@ namespace Welteria.Client
         /// <exception cref="PelreTia.Security.SmartCards.SmartCardException">A smart card has been removed or an general error caused by smart card lib exception.</exception>
         public static X509Certificate2 GetHealthProfessionalCertificate(CertificatePurpose purpose, CertificateStoreType storeType)
         {
-            // Zero matches returns null and more than one throws, so the caller never has to
-            // choose between certificates.
-            X509Certificate2Collection certificates = FindSuitableCertificate(Constants.Certificates.HealthProCertificateSubjectPattern, purpose, storeType);
-            if (certificates.Count > 1)
-            {
-                throw new TooManyCertificatesFoundException("More than one certificates matches to given criteria.");
-            }
-
-            if (certificates.Count == 1)
-            {
-                return certificates[0];
-            }
-
-            return null;
+            return GetSingleCertificate(Constants.Certificates.HealthProCertificateSubjectPattern, purpose, storeType);
         }
 
 
@@ -47,13 +34,26 @@ namespace Welteria.Client
         /// <exception cref="TooManyCertificatesFoundException">More than one certificates matches to given criteria.</exception>
         public static X509Certificate2 GetPatientCertificate(CertificatePurpose purpose, CertificateStoreType storeType)
         {
-            X509Certificate2Collection certificates = FindSuitableCertificate(Constants.Certificates.PatientCertificateSubjectPattern, purpose, storeType);
+            return GetSingleCertificate(Constants.Certificates.PatientCertificateSubjectPattern, purpose, storeType);
+        }
+
+
+        private static X509Certificate2 GetSingleCertificate(string certificateSubjectPattern, CertificatePurpose purpose, CertificateStoreType storeType)
+        {
+            // Zero matches returns null and more than one throws, so the caller never has to
+            // choose between certificates.
+            X509Certificate2Collection certificates = FindSuitableCertificate(certificateSubjectPattern, purpose, storeType);
             if (certificates.Count > 1)
             {
                 throw new TooManyCertificatesFoundException("More than one certificates matches to given criteria.");
             }
 
-            return certificates.Count == 1 ? certificates[0] : null;
+            if (certificates.Count == 1)
+            {
+                return certificates[0];
+            }
+
+            return null;
         }
 
 

@@ -37,11 +37,7 @@ namespace Welteria.IdentityModel
                 provider.Open();
                 return provider.GetWelteriaAuthenticationToken(RequestTimeout);
             }
-            catch (EndpointNotFoundException ex)
-            {
-                throw new UnableContactIdentityProviderException(String.Format("Unable to contact the security token service \"{0}\". {1}", _StsServiceBaseUri, ex.Message), ex);
-            }
-            catch (TimeoutException ex)
+            catch (Exception ex) when (ex is EndpointNotFoundException || ex is TimeoutException)
             {
                 throw new UnableContactIdentityProviderException(String.Format("Unable to contact the security token service \"{0}\". {1}", _StsServiceBaseUri, ex.Message), ex);
             }

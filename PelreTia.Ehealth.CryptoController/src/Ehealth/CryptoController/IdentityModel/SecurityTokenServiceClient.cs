@@ -39,11 +39,7 @@ namespace PelreTia.Ehealth.CryptoController.IdentityModel
 
                 return new WelteriaAuthenticationToken(issuedToken, certificateInfo, samlInspectorBehavior.CurrentSamlInspector.LastSamlAssertionId);
             }
-            catch (EndpointNotFoundException ex)
-            {
-                throw new UnableContactIdentityProviderException(ex);
-            }
-            catch (TimeoutException ex)
+            catch (Exception ex) when (ex is EndpointNotFoundException || ex is TimeoutException)
             {
                 throw new UnableContactIdentityProviderException(ex);
             }
